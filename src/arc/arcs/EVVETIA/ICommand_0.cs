@@ -1,0 +1,5 @@
+namespace EVVETIA {
+    public interface ICommand {
+        int CmdExe();
+    }
+}

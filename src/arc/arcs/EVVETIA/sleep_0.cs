@@ -1,0 +1,97 @@
+namespace EVVETIA {
+    using System;
+    using Teltavan.File;
+    using System.Collections.Generic;
+    using System.Runtime.CompilerServices;
+    using System.Threading;
+
+    public class sleep : ICommand {
+        private int nTimeSleep;
+        private int nLoopCount;
+        private string PathName;
+        private bool OptU;
+        private List<string> ExceptName;
+
+        public int CmdExe() {
+            this.StartUp();
+            do {
+                Thread.Sleep(this.nTimeSleep);
+                if (this.OptU && Keyb.FlushIsEsc()) {
+                    return 2;
+                }
+                if (!string.IsNullOrEmpty(this.PathName) && !this.FileExistExcept()) {
+                    return 1;
+                }
+            }
+            while(--this.nLoopCount > 0);
+            return 0;
+        }
+
+        private bool FileExistExcept() {
+            int count = this.ExceptName.Count;
+            using (FindFile file = new FindFile(this.PathName)) {
+                foreach (FindData data in file) {
+                    bool excepted = false;
+                    if (count > 0) {
+                        string item = data.Name.ToUpperInvariant();
+                        for (int i = 0; i < count; i++) {
+                            if (item == this.ExceptName[i]) {
+                                excepted = true;
+                                break;
+                            }
+                        }
+                    }
+                    if (!excepted) {
+                        return true;
+                    }
+                }
+            }
+            return false;
+        }
+
+        private void StartUp() {
+            int num = 0;
+            int num2 = 0;
+            this.nTimeSleep = 0;
+            this.nLoopCount = 0;
+            this.PathName = null;
+            this.OptU = false;
+            this.ExceptName = new List<string>(8);
+            string s;
+            while ((s = Args.GetNext()) != null) {
+                num++;
+                int length = s.Length;
+                bool valid;
+                if (length <= 0) {
+                    valid = false;
+                } else if (s[0] == '/') {
+                    length -= 2;
+                    valid = (length == 0) && (char.ToUpperInvariant(s[1]) == 'U');
+                    if (valid) {
+                        this.OptU = true;
+                    }
+                } else {
+                    if (num2 == 0) {
+                        valid = Format.Int32TryParseArgOptHex(s, out this.nTimeSleep) && (this.nTimeSleep >= 0) && (this.nTimeSleep <= 0x5265c00);
+                    } else if (num2 == 1) {
+                        valid = Format.Int32TryParseArgOptHex(s, out this.nLoopCount) && (this.nLoopCount >= 1) && (this.nLoopCount <= 0x5265c00);
+                    } else if (num2 == 2) {
+                        this.PathName = s;
+                        valid = Teltavan.File.Parse.CheckPathForExist(ref this.PathName, true, true);
+                    } else {
+                        this.ExceptName.Add(s.ToUpperInvariant());
+                        valid = true;
+                    }
+                    num2++;
+                }
+                if (!valid) {
+                    throw new Teltavan.UserException("Error in argument #" + num + " \"" + s + "\".");
+                }
+            }
+            this.ExceptName.TrimExcess();
+            if (num2 < 1) {
+                throw new Teltavan.UserException("Missing arguments.");
+            }
+        }
+    }
+}
