@@ -669,7 +669,7 @@ namespace EVVETIA
 
 			if (PathArg.Count <= 0)
 			{
-				Arg = new EVVETIA.dr.CPathArg();
+				Arg = new dr.CPathArg();
 
 				Arg.PathDir = String.Empty;
 				Arg.PathMask = "*";
@@ -1156,7 +1156,7 @@ namespace EVVETIA
 
 			System.IO.FileStream fsFil;
 
-			foreach (EVVETIA.frm.FilFile Fil in this.ArgFilFileList)
+			foreach (frm.FilFile Fil in this.ArgFilFileList)
 			{
 				fsFil = Teltavan.File.Ext.Open(Fil.file, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
 				try
@@ -1289,8 +1289,8 @@ namespace EVVETIA
 		{
 			// initialize globals
 
-			this.ArgFrmFile = new EVVETIA.frm.FrmFile();
-			this.ArgFilFileList = new System.Collections.Generic.List<EVVETIA.frm.FilFile>(16);
+			this.ArgFrmFile = new frm.FrmFile();
+			this.ArgFilFileList = new System.Collections.Generic.List<frm.FilFile>(16);
 			this.ArgPathDst = String.Empty;
 
 			string Argument;
@@ -1319,16 +1319,16 @@ namespace EVVETIA
 				{
 					switch (ArgCmd)
 					{
-						case EVVETIA.frm.CmdEnum.C:
-						case EVVETIA.frm.CmdEnum.O:
+						case frm.CmdEnum.C:
+						case frm.CmdEnum.O:
 							if (!this.ParseFrm(Argument))
 							{
 								goto Error;
 							}
 							break;
 
-						case EVVETIA.frm.CmdEnum.V:
-						case EVVETIA.frm.CmdEnum.E:
+						case frm.CmdEnum.V:
+						case frm.CmdEnum.E:
 							this.ArgFrmFile.frm = Argument;
 							if (!Teltavan.File.Parse.CheckPathForName(ref this.ArgFrmFile.frm, true, true))
 							{
@@ -1344,15 +1344,15 @@ namespace EVVETIA
 				{
 					switch (ArgCmd)
 					{
-						case EVVETIA.frm.CmdEnum.C:
-						case EVVETIA.frm.CmdEnum.O:
+						case frm.CmdEnum.C:
+						case frm.CmdEnum.O:
 							if (!this.ParseFil(Argument))
 							{
 								goto Error;
 							}
 							break;
 
-						case EVVETIA.frm.CmdEnum.E:
+						case frm.CmdEnum.E:
 							if (ArgCnt != 2)
 							{
 								goto Error;
@@ -1367,7 +1367,7 @@ namespace EVVETIA
 						default:
 							throw new Teltavan.InternalException();
 
-						case EVVETIA.frm.CmdEnum.V:
+						case frm.CmdEnum.V:
 							goto Error;
 					}
 				}
@@ -1377,7 +1377,7 @@ namespace EVVETIA
 
 			if (ArgCnt < 2)
 			{
-				if (ArgCmd != EVVETIA.frm.CmdEnum.V && ArgCmd != EVVETIA.frm.CmdEnum.E)
+				if (ArgCmd != frm.CmdEnum.V && ArgCmd != frm.CmdEnum.E)
 				{
 					if (ArgCnt < 3)
 					{
@@ -1396,19 +1396,19 @@ namespace EVVETIA
 			switch (Argument.ToUpperInvariant())
 			{
 				case "C":
-					ArgCmd = EVVETIA.frm.CmdEnum.C;
+					ArgCmd = frm.CmdEnum.C;
 					break;
 
 				case "V":
-					ArgCmd = EVVETIA.frm.CmdEnum.V;
+					ArgCmd = frm.CmdEnum.V;
 					break;
 
 				case "E":
-					ArgCmd = EVVETIA.frm.CmdEnum.E;
+					ArgCmd = frm.CmdEnum.E;
 					break;
 
 				case "O":
-					ArgCmd = EVVETIA.frm.CmdEnum.O;
+					ArgCmd = frm.CmdEnum.O;
 					break;
 
 				default:
@@ -1436,15 +1436,15 @@ namespace EVVETIA
 			{
 				return false;
 			}
-			if (!EVVETIA.Format.UInt32TryParseArgOptHex(sTrm[1], out this.ArgFrmFile.cid))
+			if (!Format.UInt32TryParseArgOptHex(sTrm[1], out this.ArgFrmFile.cid))
 			{
 				return false;
 			}
-			if (!EVVETIA.Format.UInt32TryParseArgOptHex(sTrm[2], out this.ArgFrmFile.pid))
+			if (!Format.UInt32TryParseArgOptHex(sTrm[2], out this.ArgFrmFile.pid))
 			{
 				return false;
 			}
-			if (!EVVETIA.Format.UInt32TryParseArgOptHex(sTrm[3], out this.ArgFrmFile.rel))
+			if (!Format.UInt32TryParseArgOptHex(sTrm[3], out this.ArgFrmFile.rel))
 			{
 				return false;
 			}
@@ -1456,7 +1456,7 @@ namespace EVVETIA
 		{
 			string[] sTrm;
 			char[] s;
-			EVVETIA.frm.FilFile Fil;
+			frm.FilFile Fil;
 
 			s = new char[1] { ',' };
 			sTrm = Argument.Split(s);
@@ -1466,17 +1466,17 @@ namespace EVVETIA
 				return false;
 			}
 
-			Fil = new EVVETIA.frm.FilFile();
+			Fil = new frm.FilFile();
 			Fil.file = sTrm[0];
 			if (!Teltavan.File.Parse.CheckPathForName(ref Fil.file, true, true))
 			{
 				return false;
 			}
-			if (!EVVETIA.Format.UInt32TryParseArgOptHex(sTrm[1], out Fil.mthd))
+			if (!Format.UInt32TryParseArgOptHex(sTrm[1], out Fil.mthd))
 			{
 				return false;
 			}
-			if (!EVVETIA.Format.UInt32TryParseArgOptHex(sTrm[2], out Fil.fid))
+			if (!Format.UInt32TryParseArgOptHex(sTrm[2], out Fil.fid))
 			{
 				return false;
 			}

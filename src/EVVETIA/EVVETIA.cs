@@ -276,7 +276,7 @@ namespace EVVETIA
 		}
 
 		// ------- Command Execution -------
-		private static int CommandExec() {
+		internal static int CommandExec() {
 			ICommand cmd;
 			switch( ArgFirst.ToLowerInvariant() ) {
 				case "asmdata"   : cmd = new asmdata();   break;

@@ -148,7 +148,7 @@ namespace EVVETIA
       {
       try
         {
-        CultureInfo CultInfo = EVVETIA.Format.CreateCulture(Name);
+        CultureInfo CultInfo = Format.CreateCulture(Name);
         Thread.CurrentThread.CurrentCulture = CultInfo;
         const Double ValueSample = 1234567.1234D;
         Console.WriteLine("Name: " + CultInfo.Name);

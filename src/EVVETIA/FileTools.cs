@@ -8,7 +8,7 @@ using Microsoft.Win32.SafeHandles;
 
 namespace Teltavan.File {
     [SuppressUnmanagedCodeSecurity]
-    public static class API {
+    public static partial class API {
         public class SafeFindHandle : SafeHandleZeroOrMinusOneIsInvalid {
             SafeFindHandle() : base(true) {}
             protected override bool ReleaseHandle() {return FindClose(handle);}

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using FS = System.IO.FileStream;
 
-using MS = System.IO.MemoryStream;
+using MemStream = System.IO.MemoryStream;
 
 namespace EVVETIA
 {
@@ -19,7 +19,7 @@ namespace EVVETIA
 
         // Input & Output
         FS fDst;
-        MS mDst;
+        MemStream mDst;
         Teltavan.File.Txt tDst;
         Teltavan.File.Txt.BomCode BomDst;
         Teltavan.File.Txt.BomCode BomSrc;
@@ -387,7 +387,7 @@ namespace EVVETIA
 
         void OpenDst()
         {
-            mDst = new MS(8*1024);
+            mDst = new MemStream(8*1024);
             tDst = new Teltavan.File.Txt(mDst);
             tDst.BomWrite(BomDst);
             tDst.SetEncoding(

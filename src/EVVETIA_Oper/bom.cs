@@ -3,7 +3,7 @@ namespace EVVETIA {
 	using System.Collections.Generic;
 	using Teltavan;
 	using Teltavan.File;
-	using Teltavan.File.Txt;
+	using static Teltavan.File.Txt;
 
 	public class bom : ICommand
 	{

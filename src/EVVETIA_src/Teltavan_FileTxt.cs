@@ -589,7 +589,7 @@ namespace Teltavan.File
         /// </summary>
         /// <param name="IsFilterCharMethod">optional filter method</param>
         /// <returns>null in the case of empty buffer</returns>
-        public string ReadLine(Chr.IsCharTypeDelegate IsFilterCharMethod)
+        public string ReadLine(Chr.IsCharTypeDelegate IsFilterCharMethod = null)
         {
 
             // char check

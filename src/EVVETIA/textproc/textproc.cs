@@ -447,14 +447,14 @@ namespace EVVETIA
                     if (ArgNotSwitchCnt == 0)
                     {
                         PathSrc = Arg;
-                        if (!Parse.CheckPathForName(ref PathSrc, true, true)) goto ERROR_ARG;
+                        if (!File.Parse.CheckPathForName(ref PathSrc, true, true)) goto ERROR_ARG;
                     }
                     else if (ArgNotSwitchCnt == 1)
                     {
                         if (Arg.ToUpperInvariant() != "CON")     // CON: destination is stdout
                         {
                             PathDst = Arg;
-                            if (!Parse.CheckPathForName(ref PathDst, true, true)) goto ERROR_ARG;
+                            if (!File.Parse.CheckPathForName(ref PathDst, true, true)) goto ERROR_ARG;
                         }
                     }
                     else

@@ -8,7 +8,7 @@ using System.Globalization;
 using System.IO;
 using System.Threading;
 using Teltavan.File;
-using Teltavan.Rand;
+using static Teltavan.Rand;
 
 namespace EVVETIA
 {

@@ -8,6 +8,32 @@ namespace Teltavan
   {
    namespace File
      {
+      public class FindData
+        {
+         public System.IO.FileAttributes Attributes;
+         public DateTime CreationTimeUtc;
+         public DateTime LastAccessTimeUtc;
+         public DateTime LastWriteTimeUtc;
+         public long Length;
+         public string Name;
+         public string ShortFileName;
+
+         /// <summary>A plain copy, kept when the search goes on.</summary>
+         public FindData Clone()
+           {
+            FindData fd = new FindData();
+
+            fd.Attributes = Attributes;
+            fd.CreationTimeUtc = CreationTimeUtc;
+            fd.LastAccessTimeUtc = LastAccessTimeUtc;
+            fd.LastWriteTimeUtc = LastWriteTimeUtc;
+            fd.Length = Length;
+            fd.Name = Name;
+            fd.ShortFileName = ShortFileName;
+            return fd;
+           }
+        }
+
       public class FindFile : FindData, IEnumerable, IEnumerator, IDisposable
         {
          private API.SafeFindHandle hFindFile;

@@ -1,6 +1,6 @@
 using System;
 using Teltavan;
-using Teltavan.Rand;
+using static Teltavan.Rand;
 
 namespace EVVETIA
 {

@@ -5,7 +5,7 @@ using System.Globalization;
 using System.IO;
 using Teltavan;
 using Teltavan.File;
-using Teltavan.Rand;
+using static Teltavan.Rand;
 
 namespace EVVETIA
 {

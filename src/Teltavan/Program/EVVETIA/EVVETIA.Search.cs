@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using Teltavan;
 using Teltavan.File;
-using Teltavan.Rand;
+using static Teltavan.Rand;
 
 namespace EVVETIA
 {

@@ -191,7 +191,7 @@ namespace EVVETIA {
 			var Ents = new List<DirData>(256);
 			foreach (var Mask in MaskArg) {
 				using (var ffd = new FindFile(Path + Mask)) {
-					foreach (var fd in ffd) {
+					foreach (FindData fd in ffd) {
 						var FullPath = Path + fd.Name;
 						if (AllowedEntry(FullPath, fd.Attributes)) {
 							var Ent = new DirData(FullPath, fd);

@@ -1,0 +1,54 @@
+using Xunit;
+
+namespace EVVETIA.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void HelpShowsHeaderAndGeneralHelp()
+        {
+            using (var x = new Exe())
+            {
+                Assert.Equal(255, x.Run("/?"));
+                Assert.Contains("EVVETIA - Sample Author Command Line Utilities v", x.Out);
+                Assert.Contains("Copyright", x.Out);
+            }
+        }
+
+        [Fact]
+        public void UnknownCommandIsAnError()
+        {
+            using (var x = new Exe())
+            {
+                Assert.Equal(255, x.Run("nosuch x"));
+                Assert.Equal("Unknown command: nosuch", x.Out.Trim());
+            }
+        }
+
+        [Fact]
+        public void CrcPrintsTheSums()
+        {
+            using (var x = new Exe())
+            {
+                x.Write("check.txt", "123456789");
+                Assert.Equal(0, x.Run("crc check.txt"));
+                Assert.Contains("CRC-32 = 0xCBF43926", x.Out);
+            }
+        }
+
+        [Fact]
+        public void DrListsAFolder()
+        {
+            using (var x = new Exe())
+            {
+                x.Write("Sub/a.txt", "a");
+                x.Write("b.txt", "b");
+                Assert.Equal(0, x.Run("dr \"*\""));
+                Assert.Contains("Sub\\", x.Out);
+                Assert.Contains("b.txt", x.Out);
+                Assert.Equal(0, x.Run("dr \"sub\\*\""));
+                Assert.Contains("sub\\a.txt", x.Out);
+            }
+        }
+    }
+}
