@@ -88,34 +88,34 @@ namespace EVVETIA {
 					break;
 				case "xdn":
 					if (!Format.Int32TryParseArgOptHex(ArgValue, out XDN) ||
-						XDN < 0 || XDN > 1753164000) {
+						XDN < 0 || XDN > 1753163999) {
 						throw new Teltavan.UserException("Invalid \"XDN\" number: " + ArgValue);
 					}
 					break;
 				case "jdn":
 					if (!Format.Int32TryParseArgOptHex(ArgValue, out JDN) ||
-						JDN < -874860574 || JDN > 878303426) {
+						JDN < -874860574 || JDN > 878303425) {
 						throw new Teltavan.UserException("Invalid \"JDN\" number: " + ArgValue);
 					}
 					XDN = JDN + BaseValue;
 					break;
 				case "rdn":
 					if (!Format.Int32TryParseArgOptHex(ArgValue, out RDN) ||
-						RDN < -876582000 || RDN > 876582000) {
+						RDN < -876581999 || RDN > 876582000) {
 						throw new Teltavan.UserException("Invalid \"RDN\" number: " + ArgValue);
 					}
 					XDN = RDN + BaseValue + 1721426;
 					break;
 				case "win":
 					if (!Format.Int32TryParseArgOptHex(ArgValue, out WIN) ||
-						WIN < -877166388 || WIN > 875997612) {
+						WIN < -877166388 || WIN > 875997611) {
 						throw new Teltavan.UserException("Invalid \"WIN\" number: " + ArgValue);
 					}
 					XDN = WIN + BaseValue + 2305814;
 					break;
 				case "mjd":
 					if (!Format.Int32TryParseArgOptHex(ArgValue, out MJD) ||
-						MJD < -877260575 || MJD > 875903425) {
+						MJD < -877260575 || MJD > 875903424) {
 						throw new Teltavan.UserException("Invalid \"MJD\" number: " + ArgValue);
 					}
 					XDN = MJD + BaseValue + 2400001;
@@ -123,7 +123,7 @@ namespace EVVETIA {
 				default:
 					throw new Teltavan.UserException("Unknown type: " + ArgType);
 			}
-			if (XDN < 0 || XDN > 1753164000) {
+			if (XDN < 0 || XDN > 1753163999) {
 				throw new Teltavan.UserException("Invalid date.");
 			}
 			JDN = XDN - BaseValue;

@@ -33,7 +33,7 @@ namespace EVVETIA
 
     private Int32 Run()
       {
-      sbLog = (LogFile == null) ? null : new StringBuilder(1024); // Buffer for log file lines.
+      sbLog = (LogPath == null) ? null : new StringBuilder(1024); // Buffer for log file lines.
 
       String CmdLine = ProcQueue();
       if (CmdLine != null)

@@ -48,7 +48,7 @@ namespace EVVETIA
       for (Int32 CIx = 0; CIx < CC; CIx++)
         {
         CultureInfo CI = CIs[CIx];
-        if (((CI.CultureTypes & CultureTypes.NeutralCultures) != 0) != Neutral)
+        if (CI.IsNeutralCulture != Neutral)
           continue;
         Int32 InsX = Cultures.BinarySearch(CI, CIC); // Position in cultures list.
         Cultures.Insert(InsX < 0 ? ~InsX : InsX, CI); // Insert keeps already-sorted cultures ordered.
@@ -156,9 +156,9 @@ namespace EVVETIA
         Console.WriteLine("Display Name: " + CultInfo.DisplayName);
         Console.WriteLine("English Name: " + CultInfo.EnglishName);
         Console.WriteLine("Native Name: " + CultInfo.NativeName);
-        Console.WriteLine("Three Letter ISO Name: " + CultInfo.Parent.ThreeLetterISOLanguageName);
-        Console.WriteLine("Three Letter Windows Name: " + CultInfo.Parent.ThreeLetterWindowsLanguageName);
-        Console.WriteLine("Two Letter ISO Name: " + CultInfo.Parent.TwoLetterISOLanguageName);
+        Console.WriteLine("Three Letter ISO Name: " + CultInfo.ThreeLetterISOLanguageName);
+        Console.WriteLine("Three Letter Windows Name: " + CultInfo.ThreeLetterWindowsLanguageName);
+        Console.WriteLine("Two Letter ISO Name: " + CultInfo.TwoLetterISOLanguageName);
         Console.WriteLine("ANSI Code Page: " + CultInfo.TextInfo.ANSICodePage.ToString(CultureInfo.InvariantCulture));
         Console.WriteLine("OEM Code Page: " + CultInfo.TextInfo.OEMCodePage.ToString(CultureInfo.InvariantCulture));
         Console.WriteLine("List Separator: \"" + StringEscape(CultInfo.TextInfo.ListSeparator) + "\"");

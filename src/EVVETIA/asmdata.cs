@@ -594,7 +594,7 @@ namespace EVVETIA
             OutputStart();
 
             Int32 l = Expr.Length;
-            Label.Size += l;
+            Label.Size++;
             OutputAsm.Append(Expr);
             OutputCmt.Append('.');
             OutputAddress++;
