@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
+using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using System.Text;
 
 namespace EVVETIA.Tests
@@ -12,6 +14,7 @@ namespace EVVETIA.Tests
         public readonly string Dir;
         public string Out;
         public int Code;
+        public readonly Dictionary<string, string> Env = new Dictionary<string, string>();
 
         public Exe()
         {
@@ -47,7 +50,24 @@ namespace EVVETIA.Tests
         // Runs "EVVETIA args" with the keys typed on its input; returns the exit code.
         public int Run(string args, string input = null, int seconds = 60)
         {
-            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Root, "bin", "EVVETIA.exe") + "\" " + args);
+            return Start("mono", Mono(args), input, seconds, 0);
+        }
+
+        // Runs it on a pseudo-terminal (script), answers Mono's cursor query and types the keys.
+        public int RunTty(string args, string keys, int seconds = 60)
+        {
+            return Start("script", "-qec '" + Mono(args) + "' /dev/null", "\u001b[1;1R" + keys, seconds, 1500);
+        }
+
+        private static string Mono(string args)
+        {
+            return "mono \"" + Path.Combine(Root, "bin", "EVVETIA.exe") + "\" " + args;
+        }
+
+        private int Start(string program, string line, string input, int seconds, int delay)
+        {
+            int space = line.IndexOf(' ');
+            var psi = new ProcessStartInfo(program, program == "mono" ? line.Substring(space + 1) : line);
             psi.WorkingDirectory = Dir;
             psi.UseShellExecute = false;
             psi.RedirectStandardOutput = true;
@@ -56,8 +76,11 @@ namespace EVVETIA.Tests
             psi.StandardOutputEncoding = Encoding.UTF8;
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             psi.EnvironmentVariables["PATH"] = Path.Combine(Root, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
+            psi.EnvironmentVariables["ALSA_CONFIG_PATH"] = Path.Combine(Root, "stubs", "asound.conf");
+            foreach (var e in Env) psi.EnvironmentVariables[e.Key] = e.Value;
             using (var p = Process.Start(psi))
             {
+                Thread.Sleep(delay);
                 if (input != null) p.StandardInput.Write(input);
                 p.StandardInput.Close();
                 var err = p.StandardError.ReadToEndAsync();
@@ -65,7 +88,7 @@ namespace EVVETIA.Tests
                 if (!p.WaitForExit(seconds * 1000))
                 {
                     p.Kill();
-                    throw new TimeoutException("EVVETIA " + args);
+                    throw new TimeoutException(line);
                 }
                 Out = o.Result;
                 Code = p.ExitCode;
