@@ -64,20 +64,18 @@ namespace EVVETIA.Tests
             return "mono \"" + Path.Combine(Root, "bin", "EVVETIA.exe") + "\" " + args;
         }
 
+        // Starts "<program> <prefix> mono EVVETIA.exe args" in the background, for servers.
+        public Process Spawn(string program, string prefix, string args)
+        {
+            var psi = Info(program, prefix + " " + Mono(args));
+            psi.RedirectStandardInput = false;
+            return Process.Start(psi);
+        }
+
         private int Start(string program, string line, string input, int seconds, int delay)
         {
             int space = line.IndexOf(' ');
-            var psi = new ProcessStartInfo(program, program == "mono" ? line.Substring(space + 1) : line);
-            psi.WorkingDirectory = Dir;
-            psi.UseShellExecute = false;
-            psi.RedirectStandardOutput = true;
-            psi.RedirectStandardError = true;
-            psi.RedirectStandardInput = true;
-            psi.StandardOutputEncoding = Encoding.UTF8;
-            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            psi.EnvironmentVariables["PATH"] = Path.Combine(Root, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
-            psi.EnvironmentVariables["ALSA_CONFIG_PATH"] = Path.Combine(Root, "stubs", "asound.conf");
-            foreach (var e in Env) psi.EnvironmentVariables[e.Key] = e.Value;
+            var psi = Info(program, program == "mono" ? line.Substring(space + 1) : line);
             using (var p = Process.Start(psi))
             {
                 Thread.Sleep(delay);
@@ -94,6 +92,22 @@ namespace EVVETIA.Tests
                 Code = p.ExitCode;
             }
             return Code;
+        }
+
+        private ProcessStartInfo Info(string program, string args)
+        {
+            var psi = new ProcessStartInfo(program, args);
+            psi.WorkingDirectory = Dir;
+            psi.UseShellExecute = false;
+            psi.RedirectStandardOutput = true;
+            psi.RedirectStandardError = true;
+            psi.RedirectStandardInput = true;
+            psi.StandardOutputEncoding = Encoding.UTF8;
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            psi.EnvironmentVariables["PATH"] = Path.Combine(Root, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
+            psi.EnvironmentVariables["ALSA_CONFIG_PATH"] = Path.Combine(Root, "stubs", "asound.conf");
+            foreach (var e in Env) psi.EnvironmentVariables[e.Key] = e.Value;
+            return psi;
         }
     }
 }

@@ -49,6 +49,58 @@ namespace EVVETIA.Tests
             }
         }
 
+        static void Sh(string args)
+        {
+            using (var p = Process.Start(new ProcessStartInfo("sh", "-c \"" + args + "\"") { UseShellExecute = false }))
+                p.WaitForExit();
+        }
+
+        // The servers listen on non-loopback addresses only: they get one in a network namespace of their own.
+        [Fact]
+        public void TerminalAndUdppingServeInANetworkNamespace()
+        {
+            string ns = "ev" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            Sh("ip netns add " + ns + " && ip link add " + ns + "h type veth peer name " + ns + "n && ip link set " + ns + "n netns " + ns +
+               " && ip netns exec " + ns + " sysctl -qw net.ipv6.conf.all.disable_ipv6=1 && ip addr add 10.77.9.1/24 dev " + ns + "h && ip link set " + ns + "h up" +
+               " && ip netns exec " + ns + " ip addr add 10.77.9.2/24 dev " + ns + "n && ip netns exec " + ns + " ip link set " + ns + "n up");
+            try
+            {
+                using (var x = new Exe())
+                {
+                    var server = x.Spawn("ip", "netns exec " + ns, "terminal SERVER,7001");
+                    var output = server.StandardOutput.ReadToEndAsync();
+                    TcpClient c = null;
+                    for (int i = 0; i < 100 && c == null; i++)
+                    {
+                        try { c = new TcpClient("10.77.9.2", 7001); }
+                        catch (SocketException) { Thread.Sleep(100); }
+                    }
+                    Assert.NotNull(c);
+                    var b = Encoding.ASCII.GetBytes("from client\u0002\r\n");
+                    c.GetStream().Write(b, 0, b.Length);
+                    Thread.Sleep(300);
+                    c.Close();
+                    Assert.True(server.WaitForExit(20000));
+                    Assert.Contains("Server IP 10.77.9.2", output.Result);
+                    Assert.Contains("from client«02»", output.Result);
+                    Assert.Contains("«CLOSE 10.77.9.1:", output.Result);
+
+                    var echo = x.Spawn("ip", "netns exec " + ns, "udpping SERVER 7002");
+                    output = echo.StandardOutput.ReadToEndAsync();
+                    Thread.Sleep(2000);
+                    Assert.Equal(0, x.Run("udpping 10.77.9.2 7002 2"));
+                    echo.Kill();
+                    echo.WaitForExit();
+                    Assert.Contains("Udp Ping Server Port 7002", output.Result);
+                    Assert.Contains("  10.77.9.1:", output.Result);
+                }
+            }
+            finally
+            {
+                Sh("ip netns del " + ns + "; ip link del " + ns + "h");
+            }
+        }
+
         [Fact]
         public void TerminalListsPortsAndChecksItsArguments()
         {
