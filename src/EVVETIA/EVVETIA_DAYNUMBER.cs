@@ -101,7 +101,7 @@ namespace EVVETIA {
 					break;
 				case "rdn":
 					if (!Format.Int32TryParseArgOptHex(ArgValue, out RDN) ||
-						RDN < -876581999 || RDN > 876582000) {
+						RDN < -876582000 || RDN > 876581999) {
 						throw new Teltavan.UserException("Invalid \"RDN\" number: " + ArgValue);
 					}
 					XDN = RDN + BaseValue + 1721426;

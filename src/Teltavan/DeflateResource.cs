@@ -13,12 +13,10 @@ namespace Teltavan
 	/// </summary>
 	public class DeflateResource
 	{
-		private object Target;
 		private List<WalkClassFields.Record> Recs;
 
 		public DeflateResource(object Target)
 		{
-			this.Target = Target;
 			Recs = new List<WalkClassFields.Record>(64);
 			new WalkClassFields(Recs, true).Start(Target.GetType(), Target);
 		}

@@ -109,7 +109,7 @@ namespace Teltavan
 		private Socket OpenPassive()
 		{
 			string Reply;
-			int Code = Send("PASV", out Reply);
+			Send("PASV", out Reply);
 			Expect("PASV", Reply, 227);
 			int Open = Reply.IndexOf('('), Close = Reply.IndexOf(')');
 			string[] Parts = (Open >= 0 && Close > Open) ? Reply.Substring(Open + 1, Close - Open - 1).Split(',') : new string[0];

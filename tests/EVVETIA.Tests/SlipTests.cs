@@ -66,6 +66,8 @@ namespace EVVETIA.Tests
                 Assert.Equal(255, x.Run("daynumber mjd 875903425"));
                 Assert.Equal(0, x.Run("daynumber jdn 878303425"));
                 Assert.Equal(255, x.Run("daynumber jdn 878303426"));
+                Assert.Equal(0, x.Run("daynumber rdn -876582000"));
+                Assert.Equal(255, x.Run("daynumber rdn 876582000"));
             }
         }
 

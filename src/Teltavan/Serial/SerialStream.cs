@@ -15,7 +15,7 @@ namespace Teltavan.Serial
 		private SerialPort Port;
 		private byte[] RxBuf, TxBuf;
 		private int RxPos, RxEnd, TxLen;
-		private int ReadTimeout, WriteTimeout;
+		private int ReadTimeout;
 		private volatile CE ComErrors;
 
 		public SerialType Type;
@@ -43,7 +43,6 @@ namespace Teltavan.Serial
 		public void SetTcpUdpTimeout(int ReadTimeout, int WriteTimeout)
 		{
 			this.ReadTimeout = ReadTimeout;
-			this.WriteTimeout = WriteTimeout;
 			Sock.SendTimeout = WriteTimeout;
 		}
 
@@ -65,7 +64,6 @@ namespace Teltavan.Serial
 			Port.ErrorReceived += OnErrorReceived;
 			Port.PinChanged += OnPinChanged;
 			this.ReadTimeout = ReadTimeout;
-			this.WriteTimeout = WriteTimeout;
 			Port.Open();
 			Type = Alt ? SerialType.ComAlt : SerialType.ComNet;
 		}
