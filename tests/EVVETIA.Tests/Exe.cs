@@ -50,13 +50,49 @@ namespace EVVETIA.Tests
         // Runs "EVVETIA args" with the keys typed on its input; returns the exit code.
         public int Run(string args, string input = null, int seconds = 60)
         {
-            return Start("mono", Mono(args), input, seconds, 0);
+            return Start("mono", Mono(args), input, seconds);
         }
 
-        // Runs it on a pseudo-terminal (script), answers Mono's cursor query and types the keys.
+        // Runs it on a pseudo-terminal (script): when Mono asks for the cursor position, answers and types the keys.
         public int RunTty(string args, string keys, int seconds = 60)
         {
-            return Start("script", "-qec '" + Mono(args) + "' /dev/null", "\u001b[1;1R" + keys, seconds, 1500);
+            var psi = Info("script", "-qec '" + Mono(args) + "' /dev/null");
+            var text = new StringBuilder();
+            using (var p = Process.Start(psi))
+            {
+                var reader = new Thread(() => {
+                    int c;
+                    while ((c = p.StandardOutput.Read()) >= 0)
+                        lock (text) text.Append((char)c);
+                });
+                reader.Start();
+                for (int i = 0; i < 200; i++)
+                {
+                    lock (text) if (text.ToString().Contains("\u001b[6n")) break;
+                    Thread.Sleep(50);
+                }
+                Thread.Sleep(1000);
+                p.StandardInput.Write("\u001b[1;1R");
+                p.StandardInput.Flush();
+                Thread.Sleep(500);
+                try
+                {
+                    p.StandardInput.Write(keys);
+                    p.StandardInput.Flush();
+                }
+                catch (IOException) { }   // the answer may have been taken as a key that ended it
+
+                if (!p.WaitForExit(seconds * 1000))
+                {
+                    p.Kill();
+                    throw new TimeoutException(args + ": " + text);
+                }
+                reader.Join();
+                try { p.StandardInput.Close(); } catch (IOException) { }
+                Out = text.ToString();
+                Code = p.ExitCode;
+            }
+            return Code;
         }
 
         private static string Mono(string args)
@@ -72,13 +108,12 @@ namespace EVVETIA.Tests
             return Process.Start(psi);
         }
 
-        private int Start(string program, string line, string input, int seconds, int delay)
+        private int Start(string program, string line, string input, int seconds)
         {
             int space = line.IndexOf(' ');
             var psi = Info(program, program == "mono" ? line.Substring(space + 1) : line);
             using (var p = Process.Start(psi))
             {
-                Thread.Sleep(delay);
                 if (input != null) p.StandardInput.Write(input);
                 p.StandardInput.Close();
                 var err = p.StandardError.ReadToEndAsync();
