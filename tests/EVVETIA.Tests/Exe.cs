@@ -47,14 +47,27 @@ namespace EVVETIA.Tests
 
         public string Read(string name) { return File.ReadAllText(P(name)); }
 
-        // Runs "EVVETIA args" with the keys typed on its input; returns the exit code.
-        public int Run(string args, string input = null, int seconds = 60)
+        // Runs "EVVETIA args" and keeps its output; returns the exit code.
+        public int Run(string args)
         {
-            return Start("mono", Mono(args), input, seconds);
+            using (var p = Process.Start(Info("mono", Quoted(args))))
+            {
+                p.StandardInput.Close();
+                var err = p.StandardError.ReadToEndAsync();
+                var o = p.StandardOutput.ReadToEndAsync();
+                if (!p.WaitForExit(60000))
+                {
+                    p.Kill();
+                    throw new TimeoutException(args);
+                }
+                Out = o.Result;
+                Code = p.ExitCode;
+            }
+            return Code;
         }
 
         // Runs it on a pseudo-terminal (script): when Mono asks for the cursor position, answers and types the keys.
-        public int RunTty(string args, string keys, int seconds = 60)
+        public int RunTty(string args, string keys)
         {
             var psi = Info("script", "-qec '" + Mono(args) + "' /dev/null");
             var text = new StringBuilder();
@@ -82,7 +95,7 @@ namespace EVVETIA.Tests
                 }
                 catch (IOException) { }   // the answer may have been taken as a key that ended it
 
-                if (!p.WaitForExit(seconds * 1000))
+                if (!p.WaitForExit(60000))
                 {
                     p.Kill();
                     throw new TimeoutException(args + ": " + text);
@@ -95,9 +108,14 @@ namespace EVVETIA.Tests
             return Code;
         }
 
+        private static string Quoted(string args)
+        {
+            return "\"" + Path.Combine(Root, "bin", "EVVETIA.exe") + "\" " + args;
+        }
+
         private static string Mono(string args)
         {
-            return "mono \"" + Path.Combine(Root, "bin", "EVVETIA.exe") + "\" " + args;
+            return "mono " + Quoted(args);
         }
 
         // Starts "<program> <prefix> mono EVVETIA.exe args" in the background, for servers.
@@ -106,27 +124,6 @@ namespace EVVETIA.Tests
             var psi = Info(program, prefix + " " + Mono(args));
             psi.RedirectStandardInput = false;
             return Process.Start(psi);
-        }
-
-        private int Start(string program, string line, string input, int seconds)
-        {
-            int space = line.IndexOf(' ');
-            var psi = Info(program, program == "mono" ? line.Substring(space + 1) : line);
-            using (var p = Process.Start(psi))
-            {
-                if (input != null) p.StandardInput.Write(input);
-                p.StandardInput.Close();
-                var err = p.StandardError.ReadToEndAsync();
-                var o = p.StandardOutput.ReadToEndAsync();
-                if (!p.WaitForExit(seconds * 1000))
-                {
-                    p.Kill();
-                    throw new TimeoutException(line);
-                }
-                Out = o.Result;
-                Code = p.ExitCode;
-            }
-            return Code;
         }
 
         private ProcessStartInfo Info(string program, string args)

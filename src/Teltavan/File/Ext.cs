@@ -30,9 +30,10 @@ namespace Teltavan.File
 			{
 				string Name = Names[i];
 				string Full = Dir + Name;
-				if (!System.IO.File.Exists(Full) && !Directory.Exists(Full) && Directory.Exists(Dir.Length > 0 ? Dir : "."))
+				string Parent = (Dir.Length > 0) ? Dir : ".";
+				if (!System.IO.File.Exists(Full) && !Directory.Exists(Full) && Directory.Exists(Parent))
 				{
-					foreach (string e in Directory.GetFileSystemEntries(Dir.Length > 0 ? Dir : "."))
+					foreach (string e in Directory.GetFileSystemEntries(Parent))
 					{
 						if (String.Compare(Path.GetFileName(e), Name, StringComparison.OrdinalIgnoreCase) == 0)
 						{
