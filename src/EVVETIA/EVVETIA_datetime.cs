@@ -71,15 +71,7 @@ namespace EVVETIA
                 throw new UserException("Error in argument #" + ArgNbr + " \"" + Arg + "\".");
             }
             if (ArgNotSwitchCnt < 1) throw new UserException("Missing arguments.");
-            try
-            {
-                CultInfo = Format.CreateCulture(Separator);
-                DateTime.Now.ToString(DateFormat, CultInfo);
-            }
-            catch (Exception ex)
-            {
-                throw new UserException(ex.Message);
-            }
+            CultInfo = Format.CreateCulture(Separator);
         }
     }
 }

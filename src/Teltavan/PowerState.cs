@@ -21,24 +21,12 @@ namespace Teltavan
 
 		public static void RequestBegin(Resource Res)
 		{
-			Set(ES_CONTINUOUS | ES_SYSTEM_REQUIRED);
+			SetThreadExecutionState(ES_CONTINUOUS | ES_SYSTEM_REQUIRED);
 		}
 
 		public static void RequestEndAll(Resource Res)
 		{
-			Set(ES_CONTINUOUS);
-		}
-
-		// Never throws: the state is only a wish to the system.
-		private static void Set(uint Flags)
-		{
-			try
-			{
-				SetThreadExecutionState(Flags);
-			}
-			catch (Exception)
-			{
-			}
+			SetThreadExecutionState(ES_CONTINUOUS);
 		}
 	}
 }

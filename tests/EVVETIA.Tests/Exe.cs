@@ -135,7 +135,6 @@ namespace EVVETIA.Tests
             psi.RedirectStandardError = true;
             psi.RedirectStandardInput = true;
             psi.StandardOutputEncoding = Encoding.UTF8;
-            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             psi.EnvironmentVariables["PATH"] = Path.Combine(Root, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
             psi.EnvironmentVariables["ALSA_CONFIG_PATH"] = Path.Combine(Root, "stubs", "asound.conf");
             foreach (var e in Env) psi.EnvironmentVariables[e.Key] = e.Value;

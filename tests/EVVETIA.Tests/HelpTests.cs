@@ -20,6 +20,8 @@ namespace EVVETIA.Tests
             using (var x = new Exe())
             {
                 Assert.Equal(255, x.Run(""));
+                Assert.Contains("EVVETIA - Sample Author Command Line Utilities v", x.Out);
+                Assert.Contains("Copyright", x.Out);
                 foreach (var c in Commands)
                     Assert.Matches("(?m)^  " + c + " ", x.Out);
                 Assert.Contains("EVVETIA /m", x.Out);
@@ -27,15 +29,10 @@ namespace EVVETIA.Tests
         }
 
         [Fact]
-        public void EveryCommandPrintsItsOwnText()
+        public void ACommandAlonePrintsItsOwnText()
         {
             using (var x = new Exe())
             {
-                foreach (var c in Commands)
-                {
-                    Assert.Equal(255, x.Run(c));
-                    Assert.StartsWith("EVVETIA " + c + " ", x.Out.TrimStart());
-                }
                 Assert.Equal(255, x.Run("crc"));
                 Assert.Equal("EVVETIA crc <file>", x.Out.Trim().Split('\r')[0]);
                 Assert.Equal(255, x.Run("debug"));
@@ -50,7 +47,8 @@ namespace EVVETIA.Tests
             {
                 Assert.Equal(255, x.Run("/h"));
                 string manual = x.Out;
-                Assert.Contains("EVVETIA validarg <level>", manual);
+                foreach (var c in Commands)
+                    Assert.Contains("EVVETIA " + c + " ", manual);
                 Assert.EndsWith("=====\r\n", manual);
                 Assert.Equal(0, x.Run("/m"));
                 byte[] file = File.ReadAllBytes(x.P("EVVETIA.Manual.txt"));

@@ -97,6 +97,8 @@ namespace EVVETIA.Tests
                 Assert.Matches("^\\d{4}-\\d\\d-\\d\\d \\d\\d:\\d\\d:\\d\\d$", x.Out.Trim());
                 Assert.Equal(255, x.Run("datetime L0 /Z99"));
                 Assert.Equal("Error in argument #2 \"/Z99\".", x.Out.Trim());
+                Assert.Equal(255, x.Run("datetime %"));
+                Assert.Equal("Input string was not in a correct format.", x.Out.Trim());
             }
         }
 

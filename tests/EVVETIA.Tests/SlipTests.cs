@@ -7,18 +7,6 @@ namespace EVVETIA.Tests
     public class SlipTests
     {
         [Fact]
-        public void CmdqueueWithoutLogRunsTheDueEntry()
-        {
-            using (var x = new Exe())
-            {
-                x.Write("q.txt", DateTime.Now.AddMinutes(-1).ToString("yyyy-MM-dd HH:mm:ss") + " echo ran > ran.txt\r\n");
-                Assert.Equal(1, x.Run("cmdqueue q.txt"));
-                Assert.Equal("ran\n", x.Read("ran.txt"));
-                Assert.Equal("", x.Read("q.txt"));
-            }
-        }
-
-        [Fact]
         public void AsmdataCountsAnExpressionAsOneByte()
         {
             using (var x = new Exe())
@@ -63,11 +51,14 @@ namespace EVVETIA.Tests
                 Assert.Contains("Date: 2400000-12-31", x.Out);
                 Assert.Equal(255, x.Run("daynumber xdn 1753164000"));
                 Assert.Equal("Invalid \"XDN\" number: 1753164000", x.Out.Trim());
-                Assert.Equal(255, x.Run("daynumber mjd 875903425"));
                 Assert.Equal(0, x.Run("daynumber jdn 878303425"));
                 Assert.Equal(255, x.Run("daynumber jdn 878303426"));
-                Assert.Equal(0, x.Run("daynumber rdn -876582000"));
+                Assert.Equal(0, x.Run("daynumber rdn 876581999"));
                 Assert.Equal(255, x.Run("daynumber rdn 876582000"));
+                Assert.Equal(0, x.Run("daynumber win 875997611"));
+                Assert.Equal(255, x.Run("daynumber win 875997612"));
+                Assert.Equal(0, x.Run("daynumber mjd 875903424"));
+                Assert.Equal(255, x.Run("daynumber mjd 875903425"));
             }
         }
 

@@ -5,17 +5,6 @@ namespace EVVETIA.Tests
     public class StartTests
     {
         [Fact]
-        public void HelpShowsHeaderAndGeneralHelp()
-        {
-            using (var x = new Exe())
-            {
-                Assert.Equal(255, x.Run("/?"));
-                Assert.Contains("EVVETIA - Sample Author Command Line Utilities v", x.Out);
-                Assert.Contains("Copyright", x.Out);
-            }
-        }
-
-        [Fact]
         public void UnknownCommandIsAnError()
         {
             using (var x = new Exe())

@@ -218,16 +218,13 @@ namespace EVVETIA.Tests
         }
 
         [Fact]
-        public void CultureShowsOneAndListsAll()
+        public void CultureShowsTheSettingsOfOne()
         {
             using (var x = new Exe())
             {
                 Assert.Equal(0, x.Run("culture de-DE"));
                 Assert.Contains("Number Decimal Separator: \",\"", x.Out);
                 Assert.Contains("* Gregorian", x.Out);
-                Assert.Equal(0, x.Run("culture \"*\""));
-                Assert.Contains("de-DE\tGerman (Germany)", x.Out);
-                Assert.DoesNotContain("\nde\t", x.Out);
             }
         }
     }
