@@ -227,6 +227,11 @@ static void free_find(FIND_HANDLE *h)
     free(h);
 }
 
+static int compare_names(const void *a, const void *b)
+{
+    return strcasecmp(*(char *const *)a, *(char *const *)b);
+}
+
 void *FindFirstFileW(const wchar16 *lpFileName, WIN32_FIND_DATAW *fd)
 {
     char path[MAXPATH];
@@ -248,6 +253,7 @@ void *FindFirstFileW(const wchar16 *lpFileName, WIN32_FIND_DATAW *fd)
         h->names[h->count++] = strdup(e->d_name);
     }
     closedir(d);
+    qsort(h->names, h->count, sizeof(char *), compare_names);   /* Windows lists a folder sorted by name */
     if (!fill_find_data(h, fd)) { free_find(h); errno = ERROR_FILE_NOT_FOUND; return (void *)-1; }
     return h;
 }

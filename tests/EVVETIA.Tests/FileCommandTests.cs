@@ -21,8 +21,10 @@ namespace EVVETIA.Tests
                 x.Write("master/skip.txt", "s");
                 x.Write("slave/extra.txt", "e");
                 Age(x.P("master/a.txt"), 0);
+                File.SetAttributes(x.P("master/sub/b.txt"), FileAttributes.ReadOnly);
                 Assert.Equal(0, x.Run("mirror master slave skip.txt /D"));
                 Assert.Equal("b", x.Read("slave/sub/b.txt"));
+                Assert.Equal(FileAttributes.ReadOnly, File.GetAttributes(x.P("slave/sub/b.txt")) & FileAttributes.ReadOnly);
                 Assert.False(File.Exists(x.P("slave/extra.txt")));
                 Assert.False(File.Exists(x.P("slave/skip.txt")));
                 Assert.Equal(File.GetLastWriteTimeUtc(x.P("master/a.txt")), File.GetLastWriteTimeUtc(x.P("slave/a.txt")));
@@ -82,8 +84,11 @@ namespace EVVETIA.Tests
                 File.SetLastWriteTimeUtc(x.P("d/sub/a.txt"), new DateTime(2020, 1, 1, 10, 0, 1, DateTimeKind.Utc));
                 Assert.Equal(0, x.Run("dosftime \"d\\*\" /S"));
                 Assert.Contains("d\\sub\\a.txt", x.Out);
-                Assert.Equal(0, x.Run("dosftime \"d\\*\" /S /X"));
+                var read = new DateTime(2020, 5, 5, 0, 0, 0, DateTimeKind.Utc);
+                File.SetLastAccessTimeUtc(x.P("d/sub/a.txt"), read);
+                Assert.Equal(0, x.Run("dosftime \"d\\*\" /S /A /X"));
                 Assert.Equal(0, File.GetLastWriteTimeUtc(x.P("d/sub/a.txt")).Second % 2);
+                Assert.Equal(read, File.GetLastAccessTimeUtc(x.P("d/sub/a.txt")));
                 Assert.Equal(0, x.Run("dosftime \"d\\*\" /S"));
                 Assert.Equal("", x.Out.Trim());
             }
@@ -263,11 +268,10 @@ namespace EVVETIA.Tests
         {
             using (var x = new Exe())
             {
-                x.Write("src/a.c", "");
-                x.Write("src/b.c", "");
-                x.Write("src/skip.c", "");
+                foreach (var n in new[] { "util", "Main", "zeta", "Alpha", "b", "a", "skip" })
+                    x.Write("src/" + n + ".c", "");
                 Assert.Equal(0, x.Run("makelist OBJS obj \"src\\*.c\" o objs.mk skip.c"));
-                Assert.Equal("OBJS = obj\\a.o obj\\b.o\r\n", x.Read("objs.mk"));
+                Assert.Equal("OBJS = obj\\a.o obj\\Alpha.o obj\\b.o obj\\Main.o obj\\util.o obj\\zeta.o\r\n", x.Read("objs.mk"));
                 Assert.True(Directory.Exists(x.P("obj")));
             }
         }

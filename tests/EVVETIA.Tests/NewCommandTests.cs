@@ -55,6 +55,10 @@ namespace EVVETIA.Tests
                     Assert.Equal(System.Drawing.Imaging.ImageFormat.Png, png.RawFormat);
                     Assert.Equal(new System.Drawing.Size(3, 2), png.Size);
                 }
+                x.Write("notes.txt", "no image");
+                Assert.Equal(255, x.Run("imgconv notes.txt x.png"));
+                Assert.Equal("Unknown image format.", x.Out.Trim());
+                Assert.False(File.Exists(x.P("x.png")));
                 Assert.Equal(255, x.Run("imgconv i.bmp i.xyz"));
                 Assert.Equal("Unknown or not supported output file extension of \"i.xyz\".", x.Out.Trim());
             }

@@ -54,6 +54,9 @@ namespace EVVETIA.Tests
                 Assert.Equal("Detected BOM in \"ansi.txt\" = None", x.Out.Trim());
                 Assert.Equal(0, x.Run("txtcode /OUTF8 ansi.txt u.txt"));
                 Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF, (byte)'G', (byte)'r', 0xC3, 0xBC, 0xC3, 0x9F, (byte)'e' }, File.ReadAllBytes(x.P("u.txt")));
+                Assert.Equal(255, x.Run("txtcode u.txt u.txt"));
+                Assert.StartsWith("Sharing violation", x.Out);
+                Assert.Equal(10, new FileInfo(x.P("u.txt")).Length);
                 Assert.Equal(0, x.Run("txtcode /IUTF8 /O1252 /N u.txt back.txt"));
                 Assert.Equal(File.ReadAllBytes(x.P("ansi.txt")), File.ReadAllBytes(x.P("back.txt")));
                 Assert.Equal(0, x.Run("txtcode /C"));

@@ -31,6 +31,7 @@ namespace Teltavan.File
 			if (FailIfExists && (System.IO.File.Exists(Dst) || Directory.Exists(Dst)))
 				throw new IOException(String.Format("The file \"{0}\" exists.", PathDst));
 			DateTime LastWriteTimeUtc;
+			FileAttributes Attributes;
 			using (FileStream fSrc = Ext.Open(PathSrc, FileMode.Open, FileAccess.Read, FileShare.Read, 1, FileOptions.SequentialScan))
 			{
 				using (FileStream fDst = Ext.Open(PathDst, FileMode.Create, FileAccess.Write, FileShare.None, 1, FileOptions.SequentialScan))
@@ -44,8 +45,10 @@ namespace Teltavan.File
 					}
 				}
 				LastWriteTimeUtc = System.IO.File.GetLastWriteTimeUtc(Ext.LocalPath(PathSrc));
+				Attributes = System.IO.File.GetAttributes(Ext.LocalPath(PathSrc));
 			}
 			System.IO.File.SetLastWriteTimeUtc(Dst, LastWriteTimeUtc);
+			System.IO.File.SetAttributes(Dst, Attributes);
 		}
 	}
 }

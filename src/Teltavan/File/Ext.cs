@@ -72,7 +72,11 @@ namespace Teltavan.File
 			{
 				try
 				{
-					return new FileStream(p, Mode, Access, Share, BufferSize, Options);
+					// Create truncates only once the open succeeded, as Windows does.
+					FileStream fs = new FileStream(p, Mode == FileMode.Create ? FileMode.OpenOrCreate : Mode, Access, Share, BufferSize, Options);
+					if (Mode == FileMode.Create)
+						fs.SetLength(0);
+					return fs;
 				}
 				catch (FileNotFoundException)
 				{
@@ -213,7 +217,7 @@ namespace Teltavan.File
 			string p = LocalPath(PathName);
 			try
 			{
-				if (CreationTimeUtc.Ticks != 0)
+				if (CreationTimeUtc.Ticks != 0 && Path.DirectorySeparatorChar == '\\')   // elsewhere no settable creation time
 					System.IO.File.SetCreationTimeUtc(p, CreationTimeUtc);
 				if (LastAccessTimeUtc.Ticks != 0)
 					System.IO.File.SetLastAccessTimeUtc(p, LastAccessTimeUtc);

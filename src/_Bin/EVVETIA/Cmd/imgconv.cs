@@ -21,6 +21,7 @@ namespace EVVETIA
                 try
                 {
                     SrcBitmap = new Bitmap(fSrc);
+                    SrcBitmap.GetPixel(0, 0);   // Mono reads the image only on its first use
                 }
                 catch (ArgumentException)
                 {
