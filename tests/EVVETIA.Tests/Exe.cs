@@ -67,7 +67,7 @@ namespace EVVETIA.Tests
         }
 
         // Runs it on a pseudo-terminal (script): when Mono asks for the cursor position, answers and types the keys.
-        public int RunTty(string args, string keys)
+        public int RunTty(string args, params string[] keys)
         {
             var psi = Info("script", "-qec '" + Mono(args) + "' /dev/null");
             var text = new StringBuilder();
@@ -84,14 +84,16 @@ namespace EVVETIA.Tests
                     lock (text) if (text.ToString().Contains("\u001b[6n")) break;
                     Thread.Sleep(50);
                 }
-                Thread.Sleep(1000);
                 p.StandardInput.Write("\u001b[1;1R");
                 p.StandardInput.Flush();
-                Thread.Sleep(500);
                 try
                 {
-                    p.StandardInput.Write(keys);
-                    p.StandardInput.Flush();
+                    foreach (string k in keys)   // one at a time: Mono's KeyAvailable misses keys that came together
+                    {
+                        Thread.Sleep(500);
+                        p.StandardInput.Write(k);
+                        p.StandardInput.Flush();
+                    }
                 }
                 catch (IOException) { }   // the answer may have been taken as a key that ended it
 

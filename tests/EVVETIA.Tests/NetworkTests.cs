@@ -101,18 +101,47 @@ namespace EVVETIA.Tests
             }
         }
 
+        // The serial line is the README's stand-in: a socat pty pair, COM1 for terminal, COM1.peer for the device.
         [Fact]
-        public void TerminalListsPortsAndChecksItsArguments()
+        public void TerminalTalksOverASerialLine()
         {
             using (var x = new Exe())
             {
                 Assert.Equal(0, x.Run("terminal \"*\""));
-                Assert.Matches("No COM-ports in registry.|No valid COM-ports.|Valid and sorted COM-ports:", x.Out);
+                Assert.EndsWith("No valid COM-ports.", x.Out.Trim());
                 Assert.Equal(255, x.Run("terminal COM1,9600,9"));
                 Assert.Equal("Error in argument #1 \"COM1,9600,9\".", x.Out.Trim());
-                Assert.Equal(0, x.Run("terminal COM1,9600"));
-                Assert.Contains("«CONNECT»", x.Out);
-                Assert.Contains("«EXIT»", x.Out);
+
+                var line = Process.Start(new ProcessStartInfo("socat", "pty,link=COM1,raw,echo=0 pty,link=COM1.peer,raw,echo=0")
+                    { UseShellExecute = false, WorkingDirectory = x.Dir });
+                try
+                {
+                    for (int i = 0; i < 50 && !File.Exists(x.P("COM1.peer")); i++)
+                        Thread.Sleep(100);
+                    using (var device = new FileStream(x.P("COM1.peer"), FileMode.Open, FileAccess.ReadWrite))
+                    {
+                        var b = Encoding.ASCII.GetBytes("hello\u0003dev\r\n");
+                        device.Write(b, 0, b.Length);
+                        device.Flush();
+                        x.Env["LD_PRELOAD"] = Path.Combine(Exe.Root, "bin", "libmodemlines.so");
+                        x.Env["TERM"] = "xterm";
+                        Assert.Equal(0, x.RunTty("terminal COM1,9600 t.log /OUTF8", "a", "b", "\u001bOQ"));
+                        Assert.Contains("«START COM1»", x.Out);
+                        Assert.Contains("hello«03»dev", x.Out);
+                        Assert.Contains("«END COM1»", x.Out);
+                        Assert.Contains("«EXIT»", x.Out);
+                        Assert.Contains("hello«03»dev", x.Read("t.log"));
+                        var keys = new byte[2];
+                        var typed = System.Threading.Tasks.Task.Run(() => device.Read(keys, 0, 1) + device.Read(keys, 1, 1));
+                        Assert.True(typed.Wait(5000));
+                        Assert.Equal("ab", Encoding.ASCII.GetString(keys));
+                    }
+                }
+                finally
+                {
+                    line.Kill();
+                    line.WaitForExit();
+                }
             }
         }
 
