@@ -27,6 +27,7 @@ namespace Teltavan.File
 
 		public static void CopyFile(string PathSrc, string PathDst, bool FailIfExists, AsynchronousFileIO AsyncFileIO)
 		{
+			string Src = Ext.LocalPath(PathSrc);
 			string Dst = Ext.LocalPath(PathDst);
 			if (FailIfExists && (System.IO.File.Exists(Dst) || Directory.Exists(Dst)))
 				throw new IOException(String.Format("The file \"{0}\" exists.", PathDst));
@@ -44,8 +45,8 @@ namespace Teltavan.File
 						fDst.Write(AsyncFileIO.Buffer, 0, n);
 					}
 				}
-				LastWriteTimeUtc = System.IO.File.GetLastWriteTimeUtc(Ext.LocalPath(PathSrc));
-				Attributes = System.IO.File.GetAttributes(Ext.LocalPath(PathSrc));
+				LastWriteTimeUtc = System.IO.File.GetLastWriteTimeUtc(Src);
+				Attributes = System.IO.File.GetAttributes(Src);
 			}
 			System.IO.File.SetLastWriteTimeUtc(Dst, LastWriteTimeUtc);
 			System.IO.File.SetAttributes(Dst, Attributes);
