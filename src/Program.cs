@@ -1375,9 +1375,9 @@ namespace EVVETIA
 				ArgCnt++;
 			}
 
-			if (ArgCnt < 2)
+			if (ArgCnt < 3)
 			{
-				if (ArgCmd != frm.CmdEnum.V && ArgCmd != frm.CmdEnum.E)
+				if (ArgCnt < 2 || (ArgCmd != frm.CmdEnum.V && ArgCmd != frm.CmdEnum.E))
 				{
 					if (ArgCnt < 3)
 					{

@@ -233,6 +233,8 @@ namespace EVVETIA
         if (Arg[0] == '/')
           {
           ArgLen -= 2; // Decrease by switch length in chars.
+          if (ArgLen < 0)
+            goto Error;
           switch (Char.ToUpperInvariant(Arg[1]))
             {
             case 'T':
@@ -256,7 +258,7 @@ namespace EVVETIA
               if (ArgLen <= 0 || !Double.TryParse(Arg.Substring(2), NumberStyles.Float, CultureInfo.InvariantCulture, out Zone)
                 || Double.IsNaN(Zone) || Double.IsInfinity(Zone) || Zone < -14 || Zone > 14)
                 goto Error;
-              TickZone = Convert.ToInt64(Math.Round(Zone * 3600)) * 10000000; // Convert hours to 100-nanosecond ticks.
+              TickZone = Convert.ToInt64(Math.Round(Zone * 60)) * 600000000; // Convert hours to whole minutes of 100-nanosecond ticks.
               UseZone = true;
               break;
 

@@ -45,7 +45,7 @@ namespace EVVETIA
                             case 'Z':
                                 if (!Double.TryParse(Arg.Substring(2), NumberStyles.Float, CultureInfo.InvariantCulture, out Zone)
                                     || Double.IsNaN(Zone) || Double.IsInfinity(Zone) || Zone < -14 || Zone > 14) goto ERROR_ARG;
-                                TickZone = Convert.ToInt64(Math.Round(Zone * 3600)) * TimeSpan.TicksPerSecond;
+                                TickZone = Convert.ToInt64(Math.Round(Zone * 60)) * TimeSpan.TicksPerMinute;
                                 UseZone = true;
                                 continue;
                         }

@@ -297,7 +297,7 @@ namespace EVVETIA
                         }
                         else
                         {
-                            // Copy expression verbatim.
+                            // Copy expression verbatim; a wider type gets one item a byte, low byte first.
                             q = p;
                             while (    *q != '\0'         // End of line.
                                     && *q != CommentChar  // Comment start.
@@ -311,7 +311,9 @@ namespace EVVETIA
                             Len = (Int32)(q - p);
                             if (Len == 0)
                                 throw new Teltavan.UserException("Empty expression.");
-                            OutputExpr(new String(p, 0, Len));
+                            String Expr = new String(p, 0, Len);
+                            for (Len = 0; Len < Size; Len++)
+                                OutputExpr(Size == 1 ? Expr : "((" + Expr + ")>>H'" + (Len * 8).ToString("X2") + "')&H'FF'");
                             q = JmpWhite(q);
                         }
                     }

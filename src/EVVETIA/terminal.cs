@@ -639,7 +639,7 @@ public class terminal : ICommand
                     case 'M': TP.MultiSession = true; continue;
                     case 'N': TP.NoOutBom = true; continue;
                     case 'T': TP.LogTime = true; continue;
-                    case 'X': TP.AltSerComm = false; continue;
+                    case 'X': TP.AltSerComm = true; continue;
                     default: goto ArgError;
                     }
                 switch (Char.ToUpperInvariant(OptArg[1]))
@@ -661,7 +661,7 @@ public class terminal : ICommand
                             goto ArgError;
                         if (Double.IsNaN(z) || Double.IsInfinity(z) || z < -14.0 || z > 14.0)
                             goto ArgError;
-                        TP.TickZone = Convert.ToInt64(Math.Round(z * 3600.0)) * (10000000);
+                        TP.TickZone = Convert.ToInt64(Math.Round(z * 60.0)) * (600000000);
                         TP.UseZone = true;
                         continue;
                     }

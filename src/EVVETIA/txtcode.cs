@@ -133,8 +133,9 @@ namespace EVVETIA
 							}
 						}
 
-						// Flush the encoder state left from the last part.
-						db = encDd.GetBytes(bufChar, 0, 0, bufByte, 0, true);
+						// Flush the decoder and encoder states left from the last part.
+						si = decSrc.GetChars(bufByte, 0, 0, bufChar, 0, true);
+						db = encDd.GetBytes(bufChar, 0, si, bufByte, 0, true);
 						
 						// Write last encoded part:
 						if (db > 0)

@@ -180,6 +180,7 @@ namespace EVVETIA {
 					|| (unicat == UnicodeCategory.EnclosingMark)
 					|| (unicat == UnicodeCategory.NonSpacingMark)
 					|| (unicat == UnicodeCategory.SpacingCombiningMark)
+					|| (CS == '\'') || (CS == '\\')
 					) CSS = "\\u" + U.ToString("X4");
 				else CSS = new String(CS, 1);
 				Console.WriteLine("    '" + CSS + "', // 0x" + I.ToString("X2"));

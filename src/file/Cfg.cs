@@ -20,7 +20,7 @@ namespace Teltavan.File {
 			}
 
 			public unsafe Boolean ProcLine() {
-				fixed (Char* PtrStart = Line) {
+				fixed (Char* PtrStart = String.Copy(Line)) { // A copy: quoted values are changed in place.
 					Char*	PtrCh = PtrStart,
 							PtrEnd = PtrStart + Line.Length,
 							PtrKeyStart;

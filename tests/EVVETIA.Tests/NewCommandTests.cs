@@ -17,8 +17,8 @@ namespace EVVETIA.Tests
                 File.WriteAllBytes(x.P("r.bin"), data);
                 Assert.Equal(0, x.Run("hex r.bin r.hex /A0x1FFF0"));
                 string hex = x.Read("r.hex");
-                Assert.StartsWith(":020000040001F9\r\n:40FFF000", hex);
-                Assert.Contains(":020000040002F8\r\n", hex);
+                Assert.StartsWith(":020000040001F9\r\n:10FFF000", hex);
+                Assert.Contains(":020000040002F8\r\n:40000000", hex);
                 Assert.EndsWith(":00000001FF\r\n", hex);
                 Assert.Equal(0, x.Run("hex r.hex back.bin"));
                 Assert.Equal(data, File.ReadAllBytes(x.P("back.bin")));

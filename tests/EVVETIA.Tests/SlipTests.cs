@@ -6,13 +6,14 @@ namespace EVVETIA.Tests
     public class SlipTests
     {
         [Fact]
-        public void AsmdataCountsAnExpressionAsOneByte()
+        public void AsmdataCountsAnExpressionAsTheBytesOfItsType()
         {
             using (var x = new Exe())
             {
                 x.Write("t.asm", ";DATA MYTAB DB 1,2,0x41,\"Hi\\n\"\r\n;DATA DW 0x1234, LOW(x)\r\n");
                 Assert.Equal(0, x.Run("asmdata MPASM ;DATA BASE out.inc t.asm"));
-                Assert.Contains("MYTAB_SIZE EQU H'0009'", x.Read("out.inc"));
+                Assert.Contains("MYTAB_SIZE EQU H'000A'", x.Read("out.inc"));
+                Assert.Contains("((LOW(x))>>H'00')&H'FF',((LOW(x))>>H'08')&H'FF'", x.Read("out.inc"));
             }
         }
 

@@ -75,6 +75,9 @@ namespace EVVETIA.Tests
                 Assert.Equal(0, x.Run("chartab /P 1252"));
                 Assert.Contains("public static class CodePage1252", x.Out);
                 Assert.Contains("'\\u20AC', // 0x80", x.Out);
+                Assert.Equal(0, x.Run("chartab /P 37"));
+                Assert.Contains("'\\u0027', // 0x7D", x.Out);
+                Assert.Contains("'\\u005C', // 0xE0", x.Out);
                 Assert.Equal(255, x.Run("chartab 77777"));
                 Assert.Equal("The code page 77777 does not exist in this system.", x.Out.Trim());
             }

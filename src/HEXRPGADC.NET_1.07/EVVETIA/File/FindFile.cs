@@ -241,6 +241,10 @@ namespace Teltavan
                        }
                     }
                  }
+               if (DoSort)
+                 {
+                  Names.Sort(StringComparer.Ordinal);
+                 }
               }
 
             return Names;

@@ -56,6 +56,10 @@ namespace Teltavan.File.Hex
 					// Normally we write up to 64 bytes per hex line:
 					int lineBytesCount = bytesCount > 64 ? 64 : bytesCount;
 
+					// A line ends at the next 64 KiB boundary, where the address base changes:
+					if((uint)lineBytesCount > 0x10000 - (currentAdr & 0xffff))
+						lineBytesCount = (int)(0x10000 - (currentAdr & 0xffff));
+
 					// But, because we can fill areas with one constant
 					// value to reduce size of output, this loop will
 					// change line length and line start:

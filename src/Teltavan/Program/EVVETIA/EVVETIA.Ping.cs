@@ -59,7 +59,7 @@ using(Ping P=new Ping())
 		// Finished?
 		if(Reply.Status==IPStatus.Success)
 			{
-			Console.WriteLine("{0,4:D} ms TTL={1}",Reply.RoundtripTime,Reply.Options.Ttl);
+			Console.WriteLine("{0,4:D} ms{1}",Reply.RoundtripTime,Reply.Options==null?"":" TTL="+Reply.Options.Ttl); // No options for IPv6.
 			Result=true;
 			}
 		else

@@ -17,7 +17,7 @@ namespace EVVETIA
             StartUp();
             using (FileStream fSrc = Ext.Open(PathSrc, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
-                Bitmap SrcBitmap;
+                Bitmap SrcBitmap = null;
                 try
                 {
                     SrcBitmap = new Bitmap(fSrc);
@@ -25,6 +25,7 @@ namespace EVVETIA
                 }
                 catch (ArgumentException)
                 {
+                    if (SrcBitmap != null) SrcBitmap.Dispose();
                     throw new Teltavan.UserException("Unknown image format.");
                 }
                 using (SrcBitmap)

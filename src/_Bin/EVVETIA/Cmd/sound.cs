@@ -73,7 +73,7 @@ namespace EVVETIA
                 RegCurrent = Registry.OpenSubKey(RegKey, false);
                 if (RegCurrent != null)
                 {
-                    RegistryValueKind vKind = RegCurrent.GetValueKind("");
+                    RegistryValueKind vKind = RegCurrent.GetValue(null) == null ? RegistryValueKind.Unknown : RegCurrent.GetValueKind("");
                     if (vKind == RegistryValueKind.String || vKind == RegistryValueKind.ExpandString) PathSound = (string)(RegCurrent.GetValue(null));
                 }
             }
@@ -108,7 +108,7 @@ namespace EVVETIA
                     RegCurrent = Registry.OpenSubKey(RegKey, false);
                     if (RegCurrent != null)
                     {
-                        RegistryValueKind vKind = RegCurrent.GetValueKind("");
+                        RegistryValueKind vKind = RegCurrent.GetValue(null) == null ? RegistryValueKind.Unknown : RegCurrent.GetValueKind("");
                         if (vKind == RegistryValueKind.String || vKind == RegistryValueKind.ExpandString) PathSound = (string)(RegCurrent.GetValue(null));
                         RegCurrent.Close();
                     }

@@ -466,8 +466,8 @@ namespace Teltavan {
                         if (i > 0) {
                             builder.Append(s.Substring(0, i));
                         }
-                        builder.Append(replace);
                     }
+                    builder.Append(replace);
                 } else if (builder != null) {
                     builder.Append(ch);
                 }

@@ -51,7 +51,7 @@ namespace EVVETIA {
 				} catch(Exception ex) {
 					throw new UserException("Error in file \"" + PathSrc + "\" on line " + HR.LineNumber + ":\r\n" + EVVETIA.ExceptionMessage(ex));
 				}
-				var FileSize = FileLimits.Limit.High - FileLimits.Limit.Low + 1;
+				var FileSize = FileLimits.Limit.Low > FileLimits.Limit.High ? 0u : FileLimits.Limit.High - FileLimits.Limit.Low + 1;
 
 				TxtWriter.WriteLine();
 				TxtWriter.WriteLine(" Intel HEX File = \"" + PathSrc + "\"");
@@ -136,6 +136,7 @@ namespace EVVETIA {
 				} else goto Error;
 				ArgPosCnt++;
 			}
+			if (ArgPosCnt < 1) throw new UserException("Missing arguments.");
 			return;
 		Error: throw new UserException("Error in argument #" + ArgCnt + " \"" + Arg + "\".");
 		}
