@@ -1375,15 +1375,9 @@ namespace EVVETIA
 				ArgCnt++;
 			}
 
-			if (ArgCnt < 3)
+			if (ArgCnt < 2 || (ArgCnt < 3 && ArgCmd != frm.CmdEnum.V && ArgCmd != frm.CmdEnum.E))
 			{
-				if (ArgCnt < 2 || (ArgCmd != frm.CmdEnum.V && ArgCmd != frm.CmdEnum.E))
-				{
-					if (ArgCnt < 3)
-					{
-						throw new Teltavan.UserException("Missing arguments.");
-					}
-				}
+				throw new Teltavan.UserException("Missing arguments.");
 			}
 			return;
 
