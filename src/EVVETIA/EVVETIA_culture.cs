@@ -75,7 +75,7 @@ namespace EVVETIA
 
     private String StringEscape(String str)
       {
-      return Str.StringEscape(str, new Chr.IsCharTypeDelegate(Chr.IsEscapeCaret), '^', true);
+      return Str.StringEscape(str, Chr.IsEscapeCaret, '^', true);
       }
 
     private void ListAllCultures()

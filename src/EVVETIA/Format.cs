@@ -3,7 +3,6 @@ namespace EVVETIA {
     using Teltavan.File;
     using System;
     using System.Globalization;
-    using System.Runtime.CompilerServices;
     using System.Text;
 
     public static class Format {
@@ -21,68 +20,68 @@ namespace EVVETIA {
         }
 
         public static bool ByteTryParseArgOptHex(string s, out byte result) {
-            NumberStyles none = NumberStyles.None;
+            NumberStyles Styles = NumberStyles.None;
             s = Teltavan.Str.WCTrim(s);
             if (((s.Length > 2) && (s[0] == '0')) && ((s[1] == 'x') || (s[1] == 'X'))) {
                 s = s.Substring(2);
-                none = NumberStyles.AllowHexSpecifier;
+                Styles = NumberStyles.AllowHexSpecifier;
             }
-            return byte.TryParse(s, none, CultureInfo.InvariantCulture, out result);
+            return byte.TryParse(s, Styles, CultureInfo.InvariantCulture, out result);
         }
 
         public static bool Int32TryParseArgOptHex(string s, out int result) {
-            NumberStyles allowLeadingSign = NumberStyles.AllowLeadingSign;
+            NumberStyles Styles = NumberStyles.AllowLeadingSign;
             s = Teltavan.Str.WCTrim(s);
             if (((s.Length > 2) && (s[0] == '0')) && ((s[1] == 'x') || (s[1] == 'X'))) {
                 s = s.Substring(2);
-                allowLeadingSign = NumberStyles.AllowHexSpecifier;
+                Styles = NumberStyles.AllowHexSpecifier;
             }
-            return int.TryParse(s, allowLeadingSign, CultureInfo.InvariantCulture, out result);
+            return int.TryParse(s, Styles, CultureInfo.InvariantCulture, out result);
         }
 
         public static bool UInt32TryParseArgOptHex(string s, out uint result) {
-            NumberStyles none = NumberStyles.None;
+            NumberStyles Styles = NumberStyles.None;
             s = Teltavan.Str.WCTrim(s);
             if (((s.Length > 2) && (s[0] == '0')) && ((s[1] == 'x') || (s[1] == 'X'))) {
                 s = s.Substring(2);
-                none = NumberStyles.AllowHexSpecifier;
+                Styles = NumberStyles.AllowHexSpecifier;
             }
-            return uint.TryParse(s, none, CultureInfo.InvariantCulture, out result);
+            return uint.TryParse(s, Styles, CultureInfo.InvariantCulture, out result);
         }
 
         public static bool Int64TryParseArgOptHex(string s, out long result) {
-            NumberStyles allowLeadingSign = NumberStyles.AllowLeadingSign;
+            NumberStyles Styles = NumberStyles.AllowLeadingSign;
             s = Teltavan.Str.WCTrim(s);
             if (((s.Length > 2) && (s[0] == '0')) && ((s[1] == 'x') || (s[1] == 'X'))) {
                 s = s.Substring(2);
-                allowLeadingSign = NumberStyles.AllowHexSpecifier;
+                Styles = NumberStyles.AllowHexSpecifier;
             }
-            return long.TryParse(s, allowLeadingSign, CultureInfo.InvariantCulture, out result);
+            return long.TryParse(s, Styles, CultureInfo.InvariantCulture, out result);
         }
 
         public static byte[] ByteArrayTryParseArgOptHex(string str) {
-            string[] strArray = str.Split(new char[] { ',' });
-            byte[] array = new byte[strArray.Length];
+            string[] Parts = str.Split(',');
+            byte[] Bytes = new byte[Parts.Length];
             int index = 0;
-            foreach(string parse in strArray) {
-                if(!ByteTryParseArgOptHex(parse, out array[index++])) {
+            foreach(string part in Parts) {
+                if(!ByteTryParseArgOptHex(part, out Bytes[index++])) {
                     return null;
                 }
             }
-            return array;
+            return Bytes;
         }
 
         public static string HexByteArrayToString(byte[] ba) {
             StringBuilder builder = new StringBuilder(0x80);
-            bool flag = true;
-            foreach(byte num in ba) {
-                if(flag) {
-                    flag = false;
+            bool first = true;
+            foreach(byte b in ba) {
+                if(first) {
+                    first = false;
                 } else {
                     builder.Append(',');
                 }
                 builder.Append("0x");
-                builder.Append(num.ToString("X2"));
+                builder.Append(b.ToString("X2"));
             }
             return builder.ToString();
         }
@@ -90,8 +89,7 @@ namespace EVVETIA {
         public static bool ParseBomCode(string Argument, out Txt.BomCode Code, out int Page) {
             Code = Txt.BomCode.None;
             Page = 0;
-            string str = Argument.ToUpperInvariant();
-            switch(str) {
+            switch(Argument.ToUpperInvariant()) {
                 case "ANSI":
                     Page = Ext.SystemANSICodePage;
                     return true;

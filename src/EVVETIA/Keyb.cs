@@ -9,13 +9,13 @@ namespace EVVETIA {
         }
 
         public static bool FlushIsEsc() {
-            bool flag = false;
+            bool isEsc = false;
             while (Console.KeyAvailable) {
                 if (Console.ReadKey(true).Key == ConsoleKey.Escape) {
-                    flag = true;
+                    isEsc = true;
                 }
             }
-            return flag;
+            return isEsc;
         }
 
         public static bool GetIsAny() {
@@ -30,12 +30,12 @@ namespace EVVETIA {
             if (!Console.KeyAvailable) {
                 return 0;
             }
-            ConsoleKeyInfo info = Console.ReadKey(true);
-            int num = Convert.ToInt32(char.ToUpperInvariant(info.KeyChar));
-            if (num == 0) {
-                num = -1 - Convert.ToInt32(info.Key);
+            ConsoleKeyInfo key = Console.ReadKey(true);
+            int code = Convert.ToInt32(char.ToUpperInvariant(key.KeyChar));
+            if (code == 0) {
+                code = -1 - Convert.ToInt32(key.Key);
             }
-            return num;
+            return code;
         }
     }
 }

@@ -2,7 +2,6 @@ namespace EVVETIA {
     using System;
     using Teltavan.File;
     using System.Collections.Generic;
-    using System.Runtime.CompilerServices;
     using System.Threading;
 
     public class sleep : ICommand {
@@ -50,8 +49,8 @@ namespace EVVETIA {
         }
 
         private void StartUp() {
-            int num = 0;
-            int num2 = 0;
+            int ArgNum = 0;
+            int ArgNotSwitchCnt = 0;
             this.nTimeSleep = 0;
             this.nLoopCount = 0;
             this.PathName = null;
@@ -59,7 +58,7 @@ namespace EVVETIA {
             this.ExceptName = new List<string>(8);
             string s;
             while ((s = Args.GetNext()) != null) {
-                num++;
+                ArgNum++;
                 int length = s.Length;
                 bool valid;
                 if (length <= 0) {
@@ -71,25 +70,25 @@ namespace EVVETIA {
                         this.OptU = true;
                     }
                 } else {
-                    if (num2 == 0) {
+                    if (ArgNotSwitchCnt == 0) {
                         valid = Format.Int32TryParseArgOptHex(s, out this.nTimeSleep) && (this.nTimeSleep >= 0) && (this.nTimeSleep <= 0x5265c00);
-                    } else if (num2 == 1) {
+                    } else if (ArgNotSwitchCnt == 1) {
                         valid = Format.Int32TryParseArgOptHex(s, out this.nLoopCount) && (this.nLoopCount >= 1) && (this.nLoopCount <= 0x5265c00);
-                    } else if (num2 == 2) {
+                    } else if (ArgNotSwitchCnt == 2) {
                         this.PathName = s;
                         valid = Teltavan.File.Parse.CheckPathForExist(ref this.PathName, true, true);
                     } else {
                         this.ExceptName.Add(s.ToUpperInvariant());
                         valid = true;
                     }
-                    num2++;
+                    ArgNotSwitchCnt++;
                 }
                 if (!valid) {
-                    throw new Teltavan.UserException("Error in argument #" + num + " \"" + s + "\".");
+                    throw new Teltavan.UserException("Error in argument #" + ArgNum + " \"" + s + "\".");
                 }
             }
             this.ExceptName.TrimExcess();
-            if (num2 < 1) {
+            if (ArgNotSwitchCnt < 1) {
                 throw new Teltavan.UserException("Missing arguments.");
             }
         }

@@ -1,7 +1,6 @@
 namespace Teltavan {
     using System;
     using System.Collections.Generic;
-    using System.Runtime.CompilerServices;
     using System.Text;
 
     public static partial class Str {
@@ -21,31 +20,31 @@ namespace Teltavan {
             if (s == null) {
                 return null;
             }
-            int num = s.Length;
-            if (num <= 0) {
+            int len = s.Length;
+            if (len <= 0) {
                 return s;
             }
             int startIndex = 0;
-            int length = num - 1;
+            int end = len - 1;
             if (TrimStart) {
                 while (Chr.IsWhiteOrCtrl(s[startIndex])) {
-                    if (++startIndex >= num) {
+                    if (++startIndex >= len) {
                         return string.Empty;
                     }
                 }
             }
             if (TrimEnd) {
-                while (Chr.IsWhiteOrCtrl(s[length])) {
-                    if (--length < 0) {
+                while (Chr.IsWhiteOrCtrl(s[end])) {
+                    if (--end < 0) {
                         return string.Empty;
                     }
                 }
             }
-            length++;
-            if ((startIndex == 0) && (length == num)) {
+            end++;
+            if ((startIndex == 0) && (end == len)) {
                 return s;
             }
-            return s.Substring(startIndex, length - startIndex);
+            return s.Substring(startIndex, end - startIndex);
         }
 
         public static int WCFirstPos(string s) {
@@ -86,11 +85,11 @@ namespace Teltavan {
 
         private static unsafe string StringCharTypeSub(string s, Chr.IsCharTypeDelegate IsCharTypeMethod, char replace, bool DoReplace, int len, int i) {
             char[] buffer = new char[len];
-            fixed (char* chRef = s) {
-                fixed (char* chRef2 = buffer) {
-                    char* pSrc = chRef;
-                    char* pSrcLast = chRef + len;
-                    char* pDst = chRef2;
+            fixed (char* pStr = s) {
+                fixed (char* pBuffer = buffer) {
+                    char* pSrc = pStr;
+                    char* pSrcLast = pStr + len;
+                    char* pDst = pBuffer;
                     while (i-- > 0) {
                         *pDst++ = *pSrc++;
                     }
@@ -109,21 +108,21 @@ namespace Teltavan {
                         }
                         *pDst++ = ch;
                     }
-                    return new string(chRef2, 0, (int) (pDst - chRef2));
+                    return new string(pBuffer, 0, (int) (pDst - pBuffer));
                 }
             }
         }
 
         public static string StringEscapeCaret(string str) {
-            return StringEscape(str, new Chr.IsCharTypeDelegate(Chr.IsEscapeCaretExS), '^', true);
+            return StringEscape(str, Chr.IsEscapeCaretExS, '^', true);
         }
 
         public static string StringEscapeNumberSignStd(string str) {
-            return StringEscape(str, new Chr.IsCharTypeDelegate(Chr.IsEscapeNumberSignExS), '#', false);
+            return StringEscape(str, Chr.IsEscapeNumberSignExS, '#', false);
         }
 
         public static string StringEscapeNumberSignName(string str) {
-            return StringEscape(str, new Chr.IsCharTypeDelegate(Chr.IsEscapeNumberSignName), '#', false);
+            return StringEscape(str, Chr.IsEscapeNumberSignName, '#', false);
         }
 
         public static string StringHtmlEncode(string s) {
@@ -281,11 +280,11 @@ namespace Teltavan {
             for (int i = 0; i < length; i++) {
                 if (IsCharTypeMethod(s[i])) {
                     char[] buffer = new char[length];
-                    fixed (char* chRef = s) {
-                        fixed (char* chRef2 = buffer) {
-                            char* pSrc = chRef;
-                            char* pSrcLast = chRef + length;
-                            char* pDst = chRef2;
+                    fixed (char* pStr = s) {
+                        fixed (char* pBuffer = buffer) {
+                            char* pSrc = pStr;
+                            char* pSrcLast = pStr + length;
+                            char* pDst = pBuffer;
                             while (i-- > 0) {
                                 *pDst++ = *pSrc++;
                             }
@@ -300,7 +299,7 @@ namespace Teltavan {
                                 }
                                 *pDst++ = ch;
                             }
-                            return new string(chRef2, 0, (int) (pDst - chRef2));
+                            return new string(pBuffer, 0, (int) (pDst - pBuffer));
                         }
                     }
                 }
@@ -321,12 +320,12 @@ namespace Teltavan {
             FilePart = FileName;
             FileExt = string.Empty;
             int length = FileName.Length;
-            int num2 = length;
-            while (num2 > 0) {
-                ch = FileName[--num2];
+            int pos = length;
+            while (pos > 0) {
+                ch = FileName[--pos];
                 if (ch == '.') {
-                    FilePart = FileName.Remove(num2);
-                    FileExt = FileName.Substring(num2, length - num2);
+                    FilePart = FileName.Remove(pos);
+                    FileExt = FileName.Substring(pos, length - pos);
                     break;
                 }
                 if ((ch == '\\') || (ch == '/')) {
@@ -357,9 +356,9 @@ namespace Teltavan {
 
         public unsafe static string[] Tokenize(string Str, Chr.IsCharTypeDelegate IsCharTypeSplit) {
             List<string> list = new List<string>(0x20);
-            fixed (char* chRef = Str) {
-                char* p = chRef;
-                char* pLast = chRef + Str.Length;
+            fixed (char* pStr = Str) {
+                char* p = pStr;
+                char* pLast = pStr + Str.Length;
                 while (p < pLast) {
                     if (Chr.IsWhiteOrCtrl(*p)) {
                         p++;
@@ -396,31 +395,30 @@ namespace Teltavan {
             if (((LenMin <= 0) || (LenMax < LenMin)) || (LenMax > 0xff)) {
                 throw new ArgumentException("LenMin/LenMax");
             }
-            int num = (s == null) ? -1 : s.Length;
-            if (num < LenMin) {
+            int last = (s == null) ? -1 : s.Length;
+            if (last < LenMin) {
                 return false;
             }
             int srcIdx = 0;
             while (s[srcIdx] == ' ') {
-                if (++srcIdx >= num) {
+                if (++srcIdx >= last) {
                     return false;
                 }
             }
-            while (s[--num] == ' ') {
-                if (num < LenMin) {
+            while (s[--last] == ' ') {
+                if (last < LenMin) {
                     return false;
                 }
             }
-            int num3 = num + 1;
-            int len = num3 - srcIdx;
-            if (((len < LenMin) || (len > LenMax)) || ((s[srcIdx] == '.') || (s[num] == '.'))) {
+            int dot = last + 1;
+            int len = dot - srcIdx;
+            if (((len < LenMin) || (len > LenMax)) || ((s[srcIdx] == '.') || (s[last] == '.'))) {
                 return false;
             }
-            len = srcIdx;
-            for (int i = srcIdx; i <= num; i++) {
+            for (int i = srcIdx; i <= last; i++) {
                 char ch = s[i];
                 if (ch == '.') {
-                    num3 = i;
+                    dot = i;
                     continue;
                 }
                 if ((((ch == '\\') || (ch == '/')) || ((ch == ':') || (ch == '"'))) || (((ch == '<') || (ch == '>')) || (((ch == '|') || (ch == '*')) || (ch == '?')))) {
@@ -430,10 +428,10 @@ namespace Teltavan {
                     return false;
                 }
             }
-            string str = s.Substring(len, num3 - len).ToUpperInvariant();
+            string name = s.Substring(srcIdx, dot - srcIdx).ToUpperInvariant();
             string[] illegalFileNames = Teltavan.File.Parse.IllegalFileNames;
             for (int j = 0; j < illegalFileNames.Length; j++) {
-                if (str == illegalFileNames[j]) {
+                if (name == illegalFileNames[j]) {
                     return false;
                 }
             }
@@ -450,14 +448,14 @@ namespace Teltavan {
                 s = s.Remove(0xff);
                 length = 0xff;
             }
-            int num2 = length;
+            int dot = length;
             for (int i = 0; i < length; i++) {
                 char ch = s[i];
                 if (ch == '.') {
                     if ((i == 0) || (i == (length - 1))) {
                         ch = '*';
                     } else {
-                        num2 = i;
+                        dot = i;
                     }
                 }
                 if ((((ch == '\\') || (ch == '/')) || ((ch == ':') || (ch == '"'))) || (((ch == '<') || (ch == '>')) || (((ch == '|') || (ch == '*')) || (ch == '?'))) || Chr.IsWhiteOrOtherExS(ch)) {
@@ -475,9 +473,9 @@ namespace Teltavan {
             if (builder != null) {
                 s = builder.ToString();
             }
-            string str = s.Remove(num2).ToUpperInvariant();
-            foreach (string str2 in Teltavan.File.Parse.IllegalFileNames) {
-                if (str == str2) {
+            string name = s.Remove(dot).ToUpperInvariant();
+            foreach (string illegal in Teltavan.File.Parse.IllegalFileNames) {
+                if (name == illegal) {
                     return (replace + s);
                 }
             }
@@ -494,8 +492,7 @@ namespace Teltavan {
                     continue;
                 }
                 if (++index >= length) {
-                    str = string.Empty;
-                    return str;
+                    return string.Empty;
                 }
                 str = PathName.Substring(index, length - index);
                 break;
@@ -537,7 +534,7 @@ namespace Teltavan {
             }
 
             public override bool Equals(object obj) {
-                return (((obj != null) && (obj is Str.GenericOrdinal<T>)) && this.Equals(obj as Str.GenericOrdinal<T>));
+                return ((obj is Str.GenericOrdinal<T>) && this.Equals(obj as Str.GenericOrdinal<T>));
             }
 
             public override int GetHashCode() {
@@ -552,14 +549,14 @@ namespace Teltavan {
             }
 
             public bool BinaryInsert(List<Str.GenericOrdinal<T>> GenericOrdinalList, bool AllowDuplicates) {
-                bool flag;
+                bool inserted;
                 int index = GenericOrdinalList.BinarySearch(this);
-                if ((flag = index < 0)) {
+                if ((inserted = index < 0)) {
                     GenericOrdinalList.Insert(~index, this);
                 } else if (AllowDuplicates) {
                     GenericOrdinalList.Insert(index, this);
                 }
-                return flag;
+                return inserted;
             }
         }
     }

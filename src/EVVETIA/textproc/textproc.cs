@@ -169,7 +169,7 @@ namespace EVVETIA
                 Dir = Args.GetNext(false);
                 Val = Args.GetNext(true);
 
-                if (Str.IsValidString(Dir, new Chr.IsCharTypeDelegate(Chr.IsNotUnicodeLabel), 1, 256) == false)
+                if (Str.IsValidString(Dir, Chr.IsNotUnicodeLabel, 1, 256) == false)
                 {
                     throw new UserException("Illegal name.");
                 }
@@ -183,7 +183,7 @@ namespace EVVETIA
             {
                 Dir = Args.GetNext(false);
 
-                if (Str.IsValidString(Dir, new Chr.IsCharTypeDelegate(Chr.IsNotUnicodeLabel), 1, 256) == false)
+                if (Str.IsValidString(Dir, Chr.IsNotUnicodeLabel, 1, 256) == false)
                 {
                     throw new UserException("Illegal name.");
                 }
@@ -197,7 +197,7 @@ namespace EVVETIA
             {
                 Dir = Args.GetNext(false);
 
-                if (Str.IsValidString(Dir, new Chr.IsCharTypeDelegate(Chr.IsNotUnicodeLabel), 1, 256) == false)
+                if (Str.IsValidString(Dir, Chr.IsNotUnicodeLabel, 1, 256) == false)
                 {
                     throw new UserException("Illegal name.");
                 }
@@ -217,7 +217,7 @@ namespace EVVETIA
             {
                 Dir = Args.GetNext(false);
 
-                if (Str.IsValidString(Dir, new Chr.IsCharTypeDelegate(Chr.IsNotUnicodeLabel), 1, 256) == false)
+                if (Str.IsValidString(Dir, Chr.IsNotUnicodeLabel, 1, 256) == false)
                 {
                     throw new UserException("Illegal name.");
                 }
@@ -430,7 +430,7 @@ namespace EVVETIA
                                 goto ERROR_ARG;
                             case 'E':
                                 EscapeChars = "'\"\\" + Arg.Substring(2);
-                                if (Str.StringHasNotCharType(EscapeChars, new Chr.IsCharTypeDelegate(Chr.IsNotUnicodeLabel))) break;
+                                if (Str.StringHasNotCharType(EscapeChars, Chr.IsNotUnicodeLabel)) break;
                                 goto ERROR_ARG;
                             case 'I':
                                 if (!Format.ParseBomCode(Arg.Substring(2), out OptICode, out OptIPage)) goto ERROR_ARG;
@@ -460,7 +460,7 @@ namespace EVVETIA
                     else
                     {
                         string[] SplitEq = Arg.Split('=');
-                        if (SplitEq.Length != 2 || Str.IsValidString(SplitEq[0], new Chr.IsCharTypeDelegate(Chr.IsNotUnicodeLabel), 1, 256) == false || KeyVal.ContainsKey(SplitEq[0])) goto ERROR_ARG;
+                        if (SplitEq.Length != 2 || Str.IsValidString(SplitEq[0], Chr.IsNotUnicodeLabel, 1, 256) == false || KeyVal.ContainsKey(SplitEq[0])) goto ERROR_ARG;
                         KeyVal.Add(SplitEq[0], SplitEq[1]);
                     }
 

@@ -239,7 +239,7 @@ namespace Teltavan.File {
 				Txt.BomCode C = T.BomRead();
 				T.SetEncoding(Txt.BomCreateEncoding(C, Ext.SystemANSICodePage));
 				T.StartRead();
-				while ((P.Line = T.ReadLine(new Chr.IsCharTypeDelegate(Chr.IsWhiteOrCtrl))) != null) {
+				while ((P.Line = T.ReadLine(Chr.IsWhiteOrCtrl)) != null) {
 					if (P.ProcLine()) {
 						Int32 Idx = Recs.IndexOf(new WalkClassFields.Record(P.Key));
 						if (Idx < 0) {
@@ -285,7 +285,7 @@ namespace Teltavan.File {
 				T.StartRead();
 
 				// Read all and replace with values
-				while ((P.Line = T.ReadLine(new Chr.IsCharTypeDelegate(Chr.IsWhiteOrCtrl))) != null) {
+				while ((P.Line = T.ReadLine(Chr.IsWhiteOrCtrl)) != null) {
 					if (P.ProcLine()) {
 						// It's a key=value line
 						Int32 Idx = Recs.IndexOf(new WalkClassFields.Record(P.Key));

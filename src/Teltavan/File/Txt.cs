@@ -524,18 +524,18 @@ namespace Teltavan.File
                 return 0;
             }
 
-            int index1 = 0;
+            int read = 0;
             do
 	        {
                 if (m_BufPos >= m_BufEnd && !ReadBuffer())
                 {
                     break;
                 }
-                buffer[index + index1++] = m_BufChars[m_BufPos++];
+                buffer[index + read++] = m_BufChars[m_BufPos++];
 	        }
-            while (index1 < count);
+            while (read < count);
 
-            return index1;
+            return read;
         }
 
 
