@@ -123,7 +123,7 @@ namespace EVVETIA
       try
         {
         TimeSpan TS = dtCurrent.Subtract(DTOffset.DateTime);
-        if (TS.Ticks < -600000000)
+        if (TS.Ticks < -TimeSpan.TicksPerMinute)
           return false; // Entry date too far away in future.
         if (TS > MaxAge)
           return false; // Entry date too old.
@@ -258,7 +258,7 @@ namespace EVVETIA
               if (ArgLen <= 0 || !Double.TryParse(Arg.Substring(2), NumberStyles.Float, CultureInfo.InvariantCulture, out Zone)
                 || Double.IsNaN(Zone) || Double.IsInfinity(Zone) || Zone < -14 || Zone > 14)
                 goto Error;
-              TickZone = Convert.ToInt64(Math.Round(Zone * 60)) * 600000000; // Convert hours to whole minutes of 100-nanosecond ticks.
+              TickZone = Convert.ToInt64(Math.Round(Zone * 60)) * TimeSpan.TicksPerMinute; // Convert hours to whole minutes of 100-nanosecond ticks.
               UseZone = true;
               break;
 

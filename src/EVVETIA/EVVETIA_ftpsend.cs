@@ -315,7 +315,7 @@ namespace EVVETIA {
 									double Zone;
 									if (double.TryParse(Arg.Substring(2), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out Zone)) {
 										if (!double.IsNaN(Zone) && !double.IsInfinity(Zone) && Zone >= -14.0 && Zone <= +14.0) {
-											TickZone = Convert.ToInt64(Math.Round(Zone * 60.0)) * 600000000L;
+											TickZone = Convert.ToInt64(Math.Round(Zone * 60.0)) * TimeSpan.TicksPerMinute;
 											UseZone = true;
 											continue;
 										}

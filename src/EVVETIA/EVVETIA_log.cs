@@ -58,7 +58,7 @@ namespace EVVETIA
               if (ArgLen <= 0 || !Double.TryParse(Arg.Substring(2), NumberStyles.Float, CultureInfo.InvariantCulture, out Zone)
                 || Double.IsNaN(Zone) || Double.IsInfinity(Zone) || Zone < -14 || Zone > 14)
                 goto Error;
-              TickZone = Convert.ToInt64(Math.Round(Zone * 60)) * 600000000; // Convert hours to whole minutes of 100-nanosecond ticks.
+              TickZone = Convert.ToInt64(Math.Round(Zone * 60)) * TimeSpan.TicksPerMinute; // Convert hours to whole minutes of 100-nanosecond ticks.
               UseZone = true;
               break;
 

@@ -72,7 +72,7 @@ namespace EVVETIA
 					if (OptA)
 					{
 						RecChg = CheckTime(ref RecFind.CreationTimeUtc, 20000000L) | RecChg;
-						RecChg = CheckTime(ref RecFind.LastAccessTimeUtc, 864000000000L) | RecChg;
+						RecChg = CheckTime(ref RecFind.LastAccessTimeUtc, TimeSpan.TicksPerDay) | RecChg;
 					}
 					else
 					{
@@ -123,21 +123,21 @@ namespace EVVETIA
 				return false;
 			}
 
-			long ltmp0, ltmp1;
+			long Units, Rest;
 
-			ltmp0 = Math.DivRem(dt.Ticks, Precision, out ltmp1);
+			Units = Math.DivRem(dt.Ticks, Precision, out Rest);
 
-			if (ltmp1 == 0)
+			if (Rest == 0)
 			{
 				dt = new System.DateTime(0L, System.DateTimeKind.Utc);
 				return false;
 			}
 
-			if (ltmp1 > Precision / 2)
+			if (Rest > Precision / 2)
 			{
-				ltmp0++;
+				Units++;
 			}
-			dt = new System.DateTime(ltmp0 * Precision, System.DateTimeKind.Utc);
+			dt = new System.DateTime(Units * Precision, System.DateTimeKind.Utc);
 			return true;
 		}
 

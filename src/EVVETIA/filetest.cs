@@ -205,14 +205,14 @@ namespace EVVETIA
 
 		void ClearMessage(int Len)
 		{
-		string	Msg1, Msg2;
+		string	Back, Blank;
 
-			Msg1 = new string('\x0008', Len);
-			Msg2 = new string(' ', Len);
+			Back = new string('\x0008', Len);
+			Blank = new string(' ', Len);
 
-			Console.Write(Msg1);
-			Console.Write(Msg2);
-			Console.Write(Msg1);
+			Console.Write(Back);
+			Console.Write(Blank);
+			Console.Write(Back);
 		}
 
 		void StartUp()

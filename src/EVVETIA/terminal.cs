@@ -661,7 +661,7 @@ public class terminal : ICommand
                             goto ArgError;
                         if (Double.IsNaN(z) || Double.IsInfinity(z) || z < -14.0 || z > 14.0)
                             goto ArgError;
-                        TP.TickZone = Convert.ToInt64(Math.Round(z * 60.0)) * (600000000);
+                        TP.TickZone = Convert.ToInt64(Math.Round(z * 60.0)) * TimeSpan.TicksPerMinute;
                         TP.UseZone = true;
                         continue;
                     }

@@ -144,7 +144,7 @@ namespace EVVETIA
 		private void OpenServerUdpClients()
 		{
 			UdpClientList = new List<UdpClient>(8);
-			bool ptc6 = Socket.OSSupportsIPv6;
+			bool IPv6Support = Socket.OSSupportsIPv6;
 
 			System.Net.NetworkInformation.NetworkInterface[] niList;
 			niList = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces();
@@ -161,7 +161,7 @@ namespace EVVETIA
 					if (IPAddress.IsLoopback(ipi.Address))
 						continue;
 
-					if ((ipi.Address.AddressFamily != AddressFamily.InterNetwork) && ((ptc6 == false) || (ipi.Address.AddressFamily != AddressFamily.InterNetworkV6)))
+					if ((ipi.Address.AddressFamily != AddressFamily.InterNetwork) && ((IPv6Support == false) || (ipi.Address.AddressFamily != AddressFamily.InterNetworkV6)))
 						continue;
 
 					IPEndPoint port = new IPEndPoint(ipi.Address, PortNumber);
