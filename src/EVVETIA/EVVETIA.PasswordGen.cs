@@ -28,11 +28,11 @@ string CharPool="ABCDEF0123456789aeiouybcdfghjklmnpqrstvwxzAEIOUYBCDFGHJKLMNPQRS
 char[] CharPoolArray=CharPool.ToCharArray();
 if(CharPoolArray.Length!=94)throw new InternalException();
 
-int[] iTemp=new int[94];
+int[] CharUsed=new int[CharPoolArray.Length];
 
-int i1=PwdMask.Length;
+int PwdLen=PwdMask.Length;
 
-char[] TheChar=new char[i1];
+char[] TheChar=new char[PwdLen];
 
 Rand32 r32=new Rand32();
 
@@ -40,9 +40,9 @@ while((PwdNum=PwdNum-1)>=0)
 	{
 	int Last=-1;
 
-	for(int i=0;i<94;i++){iTemp[i]=0;}
+	for(int i=0;i<CharUsed.Length;i++){CharUsed[i]=0;}
 
-	for(int i=0;i<i1;i++)
+	for(int i=0;i<PwdLen;i++)
 		{
 		int Low=6;
 		int Hig=94;
@@ -104,10 +104,10 @@ while((PwdNum=PwdNum-1)>=0)
 
 				j=r32.Next(Low,Hig);
 
-				if(iTemp[j]<=0)break;
+				if(CharUsed[j]<=0)break;
 				}
 
-			iTemp[j]++;
+			CharUsed[j]++;
 			}
 		else
 			{

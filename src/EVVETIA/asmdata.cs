@@ -456,8 +456,8 @@ namespace EVVETIA
             Teltavan.File.Ext.LimitFileSizeInt(fDst.Length);
             if (!(Teltavan.File.Ext.IsEqualStreams(fDst, mDst)))
             {
-                mDst.Position = (Int64)0;
-                fDst.SetLength((Int64)0);
+                mDst.Position = 0;
+                fDst.SetLength(0);
                 mDst.WriteTo(fDst);
             }
             mDst.Close();

@@ -245,25 +245,25 @@ ArgError:
 							break;
 						case 'N':
 						case 'R':
-							V = (int) 0x0D;
+							V = 0x0D;
 							break;
 						case 'T':
-							V = (int) 0x09;
+							V = 0x09;
 							break;
 						case 'V':
-							V = (int) 0x0A;
+							V = 0x0A;
 							break;
 						case 'B':
-							V = (int) 0x08;
+							V = 0x08;
 							break;
 						case 'F':
-							V = (int) 0x0C;
+							V = 0x0C;
 							break;
 						case 'A':
-							V = (int) 0x07;
+							V = 0x07;
 							break;
 						case 'E':
-							V = (int) 0x1B;
+							V = 0x1B;
 							break;
 						case 'C':
 						case 'D':
@@ -273,7 +273,7 @@ ArgError:
 						case 'W':
 							break;
 						case 'O':
-							V = (int) 0x00;
+							V = 0x00;
 							break;
 						case 'X':
 							if (I >= L)
@@ -281,10 +281,10 @@ ArgError:
 							C = Char.ToUpperInvariant(argp[I]);
 							I++;
 							if (C >= '0' && C <= '9')
-								V = (int) (C - '0');
+								V = C - '0';
 							else
 							if (C >= 'A' && C <= 'F')
-								V = (int) (C - 'A' + 10);
+								V = C - 'A' + 10;
 							else
 								return false;
 							V <<= 4;
@@ -293,10 +293,10 @@ ArgError:
 							C = Char.ToUpperInvariant(argp[I]);
 							I++;
 							if (C >= '0' && C <= '9')
-								V |= (int) (C - '0');
+								V |= C - '0';
 							else
 							if (C >= 'A' && C <= 'F')
-								V |= (int) (C - 'A' + 10);
+								V |= C - 'A' + 10;
 							else
 								return false;
 							if (V <= 0)
@@ -309,10 +309,10 @@ ArgError:
 							C = Char.ToUpperInvariant(argp[I]);
 							I++;
 							if (C >= '0' && C <= '9')
-								V = (int) (C - '0');
+								V = C - '0';
 							else
 							if (C >= 'A' && C <= 'F')
-								V = (int) (C - 'A' + 10);
+								V = C - 'A' + 10;
 							else
 								return false;
 							V <<= 4;
@@ -321,10 +321,10 @@ ArgError:
 							C = Char.ToUpperInvariant(argp[I]);
 							I++;
 							if (C >= '0' && C <= '9')
-								V |= (int) (C - '0');
+								V |= C - '0';
 							else
 							if (C >= 'A' && C <= 'F')
-								V |= (int) (C - 'A' + 10);
+								V |= C - 'A' + 10;
 							else
 								return false;
 							V <<= 4;
@@ -333,10 +333,10 @@ ArgError:
 							C = Char.ToUpperInvariant(argp[I]);
 							I++;
 							if (C >= '0' && C <= '9')
-								V |= (int) (C - '0');
+								V |= C - '0';
 							else
 							if (C >= 'A' && C <= 'F')
-								V |= (int) (C - 'A' + 10);
+								V |= C - 'A' + 10;
 							else
 								return false;
 							V <<= 4;
@@ -345,10 +345,10 @@ ArgError:
 							C = Char.ToUpperInvariant(argp[I]);
 							I++;
 							if (C >= '0' && C <= '9')
-								V |= (int) (C - '0');
+								V |= C - '0';
 							else
 							if (C >= 'A' && C <= 'F')
-								V |= (int) (C - 'A' + 10);
+								V |= C - 'A' + 10;
 							else
 								return false;
 							if (V <= 0)

@@ -142,7 +142,7 @@ namespace Teltavan.File {
 					} else
 					if (ObjTyp == typeof(Char)) {
 						Out.Append("0x");
-						Out.Append(Convert.ToUInt16((Object)Convert.ToChar(Obj, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture).ToString("X4", CultureInfo.InvariantCulture));
+						Out.Append(Convert.ToUInt16(Convert.ToChar(Obj, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture).ToString("X4", CultureInfo.InvariantCulture));
 					} else
 					if (ObjTyp == typeof(Double)) {
 						Out.Append(Convert.ToDouble(Obj, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture));
