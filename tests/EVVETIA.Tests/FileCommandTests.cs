@@ -341,5 +341,50 @@ namespace EVVETIA.Tests
                 Assert.Equal("Error in argument #1 \"X\".", x.Out.Trim());
             }
         }
+
+        [Fact]
+        public void DelexcessKeepsTheNewestFiles()
+        {
+            using (var x = new Exe())
+            {
+                for (int i = 1; i <= 4; i++)
+                {
+                    x.Write("d" + i + ".log", "");
+                    File.SetLastWriteTimeUtc(x.P("d" + i + ".log"), new DateTime(2020, 1, i));
+                }
+                Assert.Equal(0, x.Run("delexcess \"d*.log\" 2"));
+                Assert.Equal("d2.log\nd1.log", x.Out.Trim().Replace("\r", ""));
+                Assert.True(File.Exists(x.P("d1.log")));
+                Assert.Equal(0, x.Run("delexcess \"d*.log\" 2 /X"));
+                Assert.False(File.Exists(x.P("d1.log")) || File.Exists(x.P("d2.log")));
+                Assert.True(File.Exists(x.P("d3.log")) && File.Exists(x.P("d4.log")));
+            }
+        }
+
+        [Fact]
+        public void FileopenWantsAnExistingFile()
+        {
+            using (var x = new Exe())
+            {
+                Assert.Equal(255, x.Run("fileopen none.txt"));
+                Assert.Equal("Missing file \"none.txt\".", x.Out.Trim());
+            }
+        }
+
+        [Fact]
+        public void InfoShowsWhatTheFileSystemHolds()
+        {
+            using (var x = new Exe())
+            {
+                x.Write("doc.txt", "four");
+                File.SetLastWriteTimeUtc(x.P("doc.txt"), new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Utc));
+                Assert.Equal(0, x.Run("info doc.txt"));
+                Assert.Contains("Full name:   " + x.P("doc.txt"), x.Out);
+                Assert.Contains("Size:        4 (4 bytes)", x.Out);
+                Assert.Contains("Last write:  2020-01-02 03:04:05.0000000 UTC", x.Out);
+                Assert.Equal(255, x.Run("info nope"));
+                Assert.Equal("Missing file \"nope\".", x.Out.Trim());
+            }
+        }
     }
 }

@@ -141,5 +141,62 @@ namespace EVVETIA.Tests
                 Assert.Equal("Illegal value of key \"Color\".", e.Message);
             }
         }
+
+        [Fact]
+        public void HexConvertsBinaryToHexAndBack()
+        {
+            using (var x = new Exe())
+            {
+                var data = new byte[300];
+                new Random(5).NextBytes(data);
+                File.WriteAllBytes(x.P("r.bin"), data);
+                Assert.Equal(0, x.Run("hex r.bin r.hex /A0x1FFF0"));
+                string hex = x.Read("r.hex");
+                Assert.StartsWith(":020000040001F9\r\n:10FFF000", hex);
+                Assert.Contains(":020000040002F8\r\n:40000000", hex);
+                Assert.EndsWith(":00000001FF\r\n", hex);
+                Assert.Equal(0, x.Run("hex r.hex back.bin"));
+                Assert.Equal(data, File.ReadAllBytes(x.P("back.bin")));
+                Assert.Equal(255, x.Run("hex a.bin"));
+                Assert.Equal("Missing arguments.", x.Out.Trim());
+            }
+        }
+
+        [Fact]
+        public void HexFillsTheGapsOfAHandMadeFile()
+        {
+            using (var x = new Exe())
+            {
+                x.Write("h.hex", ":0400100001020304E2\r\n:02001800AABB81\r\n:00000001FF\r\n");
+                Assert.Equal(0, x.Run("hex h.hex hf.bin"));
+                Assert.Equal(new byte[] { 1, 2, 3, 4, 0xFF, 0xFF, 0xFF, 0xFF, 0xAA, 0xBB }, File.ReadAllBytes(x.P("hf.bin")));
+                Assert.Equal(0, x.Run("hex h.hex h0.bin /R0"));
+                Assert.Equal(new byte[] { 1, 2, 3, 4, 0, 0, 0, 0, 0xAA, 0xBB }, File.ReadAllBytes(x.P("h0.bin")));
+                Assert.Equal(0, x.Run("hex h0.bin h8.hex /A0x10 /T8 /R0"));
+                Assert.Equal(":0A0010000102030400000000AABB77\r\n:00000001FF\r\n", x.Read("h8.hex"));
+            }
+        }
+
+        [Fact]
+        public void ImgconvConvertsBmpToPng()
+        {
+            using (var x = new Exe())
+            {
+                using (var bmp = new System.Drawing.Bitmap(3, 2))
+                    bmp.Save(x.P("i.bmp"), System.Drawing.Imaging.ImageFormat.Bmp);
+                Assert.Equal(0, x.Run("imgconv i.bmp i.png"));
+                using (var png = System.Drawing.Image.FromFile(x.P("i.png")))
+                {
+                    Assert.Equal(System.Drawing.Imaging.ImageFormat.Png, png.RawFormat);
+                    Assert.Equal(new System.Drawing.Size(3, 2), png.Size);
+                }
+                x.Write("notes.txt", "no image");
+                Assert.Equal(255, x.Run("imgconv notes.txt x.png"));
+                Assert.Equal("Unknown image format.", x.Out.Trim());
+                Assert.False(File.Exists(x.P("x.png")));
+                Assert.Equal(255, x.Run("imgconv i.bmp i.xyz"));
+                Assert.Equal("Unknown or not supported output file extension of \"i.xyz\".", x.Out.Trim());
+            }
+        }
     }
 }

@@ -280,6 +280,22 @@ namespace EVVETIA.Tests
         }
 
         [Fact]
+        public void SoundFindsTheDefaultValueOfAnEvent()
+        {
+            using (var x = new Exe())
+            {
+                x.Env["HOME"] = x.Dir;
+                string wav = Wav.Make(x.P("ding.wav"));
+                x.Write(".mono/registry/CurrentUser/appevents/schemes/apps/.default/systemasterisk/.current/values.xml",
+                    "<values>\n<value name=\"\"\ntype=\"string\">" + wav + "</value>\n</values>\n");
+                Assert.Equal(0, x.Run("sound \"*\""));
+                Assert.Contains("=\"" + wav + "\"", x.Out);
+                Assert.Equal(0, x.Run("sound \"*SystemAsterisk\""));
+                Assert.True(File.Exists(x.P("evvetia-sound.raw")));
+            }
+        }
+
+        [Fact]
         public void GetAndMsgbeepWaitForAKey()
         {
             using (var x = new Exe())

@@ -39,5 +39,17 @@ namespace EVVETIA.Tests
                 Assert.Contains("sub\\a.txt", x.Out);
             }
         }
+
+        [Fact]
+        public void DebugShowsTheStackTrace()
+        {
+            using (var x = new Exe())
+            {
+                Assert.Equal(255, x.Run("debug info nope"));
+                Assert.StartsWith("Teltavan.UserException: Missing file \"nope\".", x.Out);
+                Assert.Contains("at EVVETIA.info.CmdExe", x.Out);
+                Assert.Equal(0, x.Run("debug test 0"));
+            }
+        }
     }
 }

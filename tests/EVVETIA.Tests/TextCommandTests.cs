@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -24,6 +25,18 @@ namespace EVVETIA.Tests
                 x.Write("bad.asm", ";DATA DB 1\r\n");
                 Assert.Equal(255, x.Run("asmdata MPASM ;DATA BASE out.inc bad.asm"));
                 Assert.Contains("Error in file \"bad.asm\" on line 1:", x.Out);
+            }
+        }
+
+        [Fact]
+        public void AsmdataCountsAnExpressionAsTheBytesOfItsType()
+        {
+            using (var x = new Exe())
+            {
+                x.Write("t.asm", ";DATA MYTAB DB 1,2,0x41,\"Hi\\n\"\r\n;DATA DW 0x1234, LOW(x)\r\n");
+                Assert.Equal(0, x.Run("asmdata MPASM ;DATA BASE out.inc t.asm"));
+                Assert.Contains("MYTAB_SIZE EQU H'000A'", x.Read("out.inc"));
+                Assert.Contains("((LOW(x))>>H'00')&H'FF',((LOW(x))>>H'08')&H'FF'", x.Read("out.inc"));
             }
         }
 
@@ -165,6 +178,26 @@ namespace EVVETIA.Tests
         }
 
         [Fact]
+        public void DaynumberStopsAtTheLastDayItCanConvert()
+        {
+            using (var x = new Exe())
+            {
+                Assert.Equal(0, x.Run("daynumber xdn 1753163999"));
+                Assert.Contains("Date: 2400000-12-31", x.Out);
+                Assert.Equal(255, x.Run("daynumber xdn 1753164000"));
+                Assert.Equal("Invalid \"XDN\" number: 1753164000", x.Out.Trim());
+                Assert.Equal(0, x.Run("daynumber jdn 878303425"));
+                Assert.Equal(255, x.Run("daynumber jdn 878303426"));
+                Assert.Equal(0, x.Run("daynumber rdn 876581999"));
+                Assert.Equal(255, x.Run("daynumber rdn 876582000"));
+                Assert.Equal(0, x.Run("daynumber win 875997611"));
+                Assert.Equal(255, x.Run("daynumber win 875997612"));
+                Assert.Equal(0, x.Run("daynumber mjd 875903424"));
+                Assert.Equal(255, x.Run("daynumber mjd 875903425"));
+            }
+        }
+
+        [Fact]
         public void PwdgenFollowsThePattern()
         {
             using (var x = new Exe())
@@ -231,6 +264,73 @@ namespace EVVETIA.Tests
                 Assert.Equal(0, x.Run("culture de-DE"));
                 Assert.Contains("Number Decimal Separator: \",\"", x.Out);
                 Assert.Contains("* Gregorian", x.Out);
+            }
+        }
+
+        [Fact]
+        public void CultureNamesANeutralCulturesLanguage()
+        {
+            using (var x = new Exe())
+            {
+                Assert.Equal(0, x.Run("culture de"));
+                Assert.Contains("Three Letter ISO Name: deu", x.Out);
+                Assert.Contains("Two Letter ISO Name: de", x.Out);
+            }
+        }
+
+        [Fact]
+        public void CultureListsSpecificOrNeutralCultures()
+        {
+            using (var x = new Exe())
+            {
+                Assert.Equal(0, x.Run("culture \"*\""));
+                Assert.Matches("(?m)^de-DE\t", x.Out);
+                Assert.DoesNotMatch("(?m)^de\t", x.Out);
+                Assert.Equal(0, x.Run("culture /N \"*\""));
+                Assert.Matches("(?m)^de\t", x.Out);
+                Assert.DoesNotMatch("(?m)^de-DE\t", x.Out);
+            }
+        }
+
+        [Fact]
+        public void LogAppendsStampedLinesAndCutsABigFile()
+        {
+            using (var x = new Exe())
+            {
+                Assert.Equal(0, x.Run("log l.log \"first entry\""));
+                Assert.Equal(0, x.Run("log l.log second /Z0"));
+                var lines = x.Read("l.log").Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                Assert.Equal(2, lines.Length);
+                Assert.Matches("^\uFEFF?\\d{4}-\\d\\d-\\d\\d \\d\\d:\\d\\d:\\d\\d first entry$", lines[0]);
+                Assert.Matches("^\\d{4}-\\d\\d-\\d\\d \\d\\d:\\d\\d:\\d\\d second$", lines[1]);
+                var big = new StringBuilder();
+                for (int i = 0; i < 300; i++) big.Append("line " + i.ToString("D3") + "\r\n");
+                x.Write("big.log", big.ToString());
+                Assert.Equal(0, x.Run("log big.log last /S1"));
+                string cut = x.Read("big.log");
+                Assert.True(cut.Length < 1024);
+                Assert.StartsWith("line ", cut.TrimStart('\uFEFF'));
+                Assert.Contains("line 299\r\n", cut);
+                Assert.DoesNotContain("line 000", cut);
+                Assert.EndsWith(" last\r\n", cut);
+                Assert.Equal(255, x.Run("log big.log x /S0"));
+                Assert.Equal("Error in argument #3 \"/S0\".", x.Out.Trim());
+            }
+        }
+
+        [Fact]
+        public void DatetimePrintsAFixedFormat()
+        {
+            using (var x = new Exe())
+            {
+                Assert.Equal(0, x.Run("datetime \"yyyy'-'MM\" /Z0"));
+                Assert.Equal(DateTime.UtcNow.ToString("yyyy-MM"), x.Out.Trim());
+                Assert.Equal(0, x.Run("datetime L0 /Z0"));
+                Assert.Matches("^\\d{4}-\\d\\d-\\d\\d \\d\\d:\\d\\d:\\d\\d$", x.Out.Trim());
+                Assert.Equal(255, x.Run("datetime L0 /Z99"));
+                Assert.Equal("Error in argument #2 \"/Z99\".", x.Out.Trim());
+                Assert.Equal(255, x.Run("datetime %"));
+                Assert.Equal("Input string was not in a correct format.", x.Out.Trim());
             }
         }
     }
