@@ -20,55 +20,55 @@ namespace EVVETIA {
         }
 
         public static bool ByteTryParseArgOptHex(string s, out byte result) {
-            NumberStyles Styles = NumberStyles.None;
+            NumberStyles styles = NumberStyles.None;
             s = Teltavan.Str.WCTrim(s);
             if (((s.Length > 2) && (s[0] == '0')) && ((s[1] == 'x') || (s[1] == 'X'))) {
                 s = s.Substring(2);
-                Styles = NumberStyles.AllowHexSpecifier;
+                styles = NumberStyles.AllowHexSpecifier;
             }
-            return byte.TryParse(s, Styles, CultureInfo.InvariantCulture, out result);
+            return byte.TryParse(s, styles, CultureInfo.InvariantCulture, out result);
         }
 
         public static bool Int32TryParseArgOptHex(string s, out int result) {
-            NumberStyles Styles = NumberStyles.AllowLeadingSign;
+            NumberStyles styles = NumberStyles.AllowLeadingSign;
             s = Teltavan.Str.WCTrim(s);
             if (((s.Length > 2) && (s[0] == '0')) && ((s[1] == 'x') || (s[1] == 'X'))) {
                 s = s.Substring(2);
-                Styles = NumberStyles.AllowHexSpecifier;
+                styles = NumberStyles.AllowHexSpecifier;
             }
-            return int.TryParse(s, Styles, CultureInfo.InvariantCulture, out result);
+            return int.TryParse(s, styles, CultureInfo.InvariantCulture, out result);
         }
 
         public static bool UInt32TryParseArgOptHex(string s, out uint result) {
-            NumberStyles Styles = NumberStyles.None;
+            NumberStyles styles = NumberStyles.None;
             s = Teltavan.Str.WCTrim(s);
             if (((s.Length > 2) && (s[0] == '0')) && ((s[1] == 'x') || (s[1] == 'X'))) {
                 s = s.Substring(2);
-                Styles = NumberStyles.AllowHexSpecifier;
+                styles = NumberStyles.AllowHexSpecifier;
             }
-            return uint.TryParse(s, Styles, CultureInfo.InvariantCulture, out result);
+            return uint.TryParse(s, styles, CultureInfo.InvariantCulture, out result);
         }
 
         public static bool Int64TryParseArgOptHex(string s, out long result) {
-            NumberStyles Styles = NumberStyles.AllowLeadingSign;
+            NumberStyles styles = NumberStyles.AllowLeadingSign;
             s = Teltavan.Str.WCTrim(s);
             if (((s.Length > 2) && (s[0] == '0')) && ((s[1] == 'x') || (s[1] == 'X'))) {
                 s = s.Substring(2);
-                Styles = NumberStyles.AllowHexSpecifier;
+                styles = NumberStyles.AllowHexSpecifier;
             }
-            return long.TryParse(s, Styles, CultureInfo.InvariantCulture, out result);
+            return long.TryParse(s, styles, CultureInfo.InvariantCulture, out result);
         }
 
         public static byte[] ByteArrayTryParseArgOptHex(string str) {
-            string[] Parts = str.Split(',');
-            byte[] Bytes = new byte[Parts.Length];
+            string[] parts = str.Split(',');
+            byte[] bytes = new byte[parts.Length];
             int index = 0;
-            foreach(string part in Parts) {
-                if(!ByteTryParseArgOptHex(part, out Bytes[index++])) {
+            foreach(string part in parts) {
+                if(!ByteTryParseArgOptHex(part, out bytes[index++])) {
                     return null;
                 }
             }
-            return Bytes;
+            return bytes;
         }
 
         public static string HexByteArrayToString(byte[] ba) {

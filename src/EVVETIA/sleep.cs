@@ -49,8 +49,8 @@ namespace EVVETIA {
         }
 
         private void StartUp() {
-            int ArgNum = 0;
-            int ArgNotSwitchCnt = 0;
+            int argNum = 0;
+            int argNotSwitchCnt = 0;
             this.nTimeSleep = 0;
             this.nLoopCount = 0;
             this.PathName = null;
@@ -58,7 +58,7 @@ namespace EVVETIA {
             this.ExceptName = new List<string>(8);
             string s;
             while ((s = Args.GetNext()) != null) {
-                ArgNum++;
+                argNum++;
                 int length = s.Length;
                 bool valid;
                 if (length <= 0) {
@@ -70,25 +70,25 @@ namespace EVVETIA {
                         this.OptU = true;
                     }
                 } else {
-                    if (ArgNotSwitchCnt == 0) {
+                    if (argNotSwitchCnt == 0) {
                         valid = Format.Int32TryParseArgOptHex(s, out this.nTimeSleep) && (this.nTimeSleep >= 0) && (this.nTimeSleep <= 0x5265c00);
-                    } else if (ArgNotSwitchCnt == 1) {
+                    } else if (argNotSwitchCnt == 1) {
                         valid = Format.Int32TryParseArgOptHex(s, out this.nLoopCount) && (this.nLoopCount >= 1) && (this.nLoopCount <= 0x5265c00);
-                    } else if (ArgNotSwitchCnt == 2) {
+                    } else if (argNotSwitchCnt == 2) {
                         this.PathName = s;
                         valid = Teltavan.File.Parse.CheckPathForExist(ref this.PathName, true, true);
                     } else {
                         this.ExceptName.Add(s.ToUpperInvariant());
                         valid = true;
                     }
-                    ArgNotSwitchCnt++;
+                    argNotSwitchCnt++;
                 }
                 if (!valid) {
-                    throw new Teltavan.UserException("Error in argument #" + ArgNum + " \"" + s + "\".");
+                    throw new Teltavan.UserException("Error in argument #" + argNum + " \"" + s + "\".");
                 }
             }
             this.ExceptName.TrimExcess();
-            if (ArgNotSwitchCnt < 1) {
+            if (argNotSwitchCnt < 1) {
                 throw new Teltavan.UserException("Missing arguments.");
             }
         }
